@@ -1,0 +1,13 @@
+using Newtonsoft.Json;
+using UnityEngine;
+
+namespace V {
+  public class SaveController : SystemController
+  {
+    public SaveController(GameObject g) : base(g) { }
+    public override void Start() {
+      // Relative path, so the file lands under the process's current working directory.
+      WriteTo(@"Assets\Resources\v-system.json");
+    }
+  }
+}
