@@ -1,6 +1,5 @@
 namespace V {
 
-using UnityEngine;
 
 /// <summary>
 /// Ring-shaped status icon: starts as the logo, fades in over 2.5 s, then swaps to the ring once

@@ -81,6 +81,11 @@ namespace V
       m_condition = condition;
     }
 
+    public void Issue()
+    {
+      Issue(new ImpulseDetails());
+    }
+
     public void Issue(ImpulseDetails details)
     {
       // The impulse's condition runs before the type's subscribers see anything.

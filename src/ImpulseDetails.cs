@@ -23,8 +23,8 @@ namespace V
     public float DeltaTime;
     public float Horizontal;
     public float Vertical;
-    public UnityEngine.Vector3 Position;
-    public UnityEngine.Quaternion Rotation;
+    public Vector3 Position;
+    public Quaternion Rotation;
     public V.State State;
     /// <summary>
     /// FromState and ToState describe a transition; State is the object it belongs to.

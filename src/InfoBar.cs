@@ -1,6 +1,5 @@
 namespace V {
 
-using UnityEngine;
 
 /// <summary>
 /// Status bar holding the icon and clock. It hides 4 s after its last reset unless the main menu is

@@ -266,7 +266,7 @@ namespace V
 
             Reaction inputOn = new Reaction
             {
-                ImpulseType = SceneObject.ImpulseType.Cancel,
+                ImpulseType = ImpulseType.Cancel,
                 Condition = delegate (ImpulseDetails details)
                 {
                     // Only fires when the bar is idle but focused; when editing, outlineCancel
@@ -306,7 +306,7 @@ namespace V
 
             Reaction isFocus = new Reaction
             {
-                ImpulseType = SceneObject.ImpulseType.FocusOn,
+                ImpulseType = ImpulseType.FocusOn,
                 Condition = delegate(ImpulseDetails details) {
                     return visibleState.IsOn() && details.Focus == this;
                 },
@@ -318,7 +318,7 @@ namespace V
 
             Reaction notFocus = new Reaction
             {
-                ImpulseType = SceneObject.ImpulseType.FocusOff,
+                ImpulseType = ImpulseType.FocusOff,
                 Condition = delegate(ImpulseDetails details) {
                     return visibleState.IsOn() && details.Focus == this;
                 },
@@ -345,7 +345,7 @@ namespace V
 
             Reaction isInActive = new Reaction
             {
-                ImpulseType = SceneObject.ImpulseType.ActiveOff,
+                ImpulseType = ImpulseType.ActiveOff,
                 Condition = delegate(ImpulseDetails details) {
                     return details.Active == this;
                 },
@@ -368,7 +368,7 @@ namespace V
             };
             Reaction Hide = new Reaction
             {
-                ImpulseType = SceneObject.ImpulseType.Hide,
+                ImpulseType = ImpulseType.Hide,
                 Condition = delegate(ImpulseDetails details) {
                     return details.Visible == this;
                 },
@@ -379,7 +379,7 @@ namespace V
             };
             Reaction submitGo = new Reaction
             {
-                ImpulseType = SceneObject.ImpulseType.Submit,
+                ImpulseType = ImpulseType.Submit,
                 Condition = delegate(ImpulseDetails details) {
                     // Requires focus to have fully settled in BEING, not still BECOMING, so a
                     // submit during the fade-in is ignored.
@@ -400,7 +400,7 @@ namespace V
             };
             Reaction outlineCancel = new Reaction
             {
-                ImpulseType = SceneObject.ImpulseType.Cancel,
+                ImpulseType = ImpulseType.Cancel,
                 Condition = delegate(ImpulseDetails details)
                 {
                     return activeState.IsOn();
@@ -410,7 +410,7 @@ namespace V
                     activeState.Cease();
                     // Deactivates the on-screen keyboard that fromNonActiveToActive switched on,
                     // then returns to the focused look.
-                    new Impulse(SceneObject.ImpulseType.ActiveOff).Issue(new ImpulseDetails { Active = Keyboard });
+                    new Impulse(ImpulseType.ActiveOff).Issue(new ImpulseDetails { Active = Keyboard });
                     focusState.Become();
                     if(charRow.Text == null || charRow.Text == "" || charRow.Text == "HTTP://")
                     {
@@ -421,7 +421,7 @@ namespace V
 
             Reaction activeStateHasBegun = new Reaction
             {
-                ImpulseType = SceneObject.ImpulseType.StateChange,
+                ImpulseType = ImpulseType.StateChange,
                 Condition = delegate(ImpulseDetails details) {
                     // When the web pane itself starts becoming active, editing stops so both never
                     // take input together.

@@ -62,7 +62,7 @@ namespace V
             // Define how the visibleState changes based on ImpluseType.
             Reaction onGazeStart = new Reaction
             {
-                ImpulseType = SceneObject.ImpulseType.GazeOn,
+                ImpulseType = ImpulseType.GazeOn,
                 // Only if this object is the gaze reciever
                 Condition = delegate(ImpulseDetails details) {
                     // Gaze impulses reach every object, so without this check the panel would
@@ -78,7 +78,7 @@ namespace V
 
             Reaction onGazeEnd = new Reaction
             {
-                ImpulseType = SceneObject.ImpulseType.GazeOff,
+                ImpulseType = ImpulseType.GazeOff,
                 Condition = delegate (ImpulseDetails details) {
                     return details.Gaze == this;
                 },

@@ -148,7 +148,7 @@ namespace V
 
             Reaction onFocus = new Reaction
             {
-                ImpulseType = SceneObject.ImpulseType.FocusOn,
+                ImpulseType = ImpulseType.FocusOn,
                 Condition = delegate (ImpulseDetails details) {
                     return details.Focus == this;
                 },
@@ -160,7 +160,7 @@ namespace V
 
             Reaction onExitFocus = new Reaction
             {
-                ImpulseType = SceneObject.ImpulseType.FocusOff,
+                ImpulseType = ImpulseType.FocusOff,
                 Condition = delegate(ImpulseDetails details) {
                     return details.Focus == this;
                 },
@@ -193,7 +193,7 @@ namespace V
             // Send char to inputBar.
             Reaction charInput = new Reaction
             {
-                ImpulseType = SceneObject.ImpulseType.ActiveOn,
+                ImpulseType = ImpulseType.ActiveOn,
                 Condition = delegate(ImpulseDetails details) {
                     return details.Active == this;
                 },
@@ -210,7 +210,7 @@ namespace V
                     {
                         keyboard.Mode = Keyboard.KeyboardMode.ALTERNATIVE;
                     }
-                    else if(keyboard.Mode == Keyboard.KeyboardMode.NORMAL)
+                    else if(keyboard.Mode == Keyboard.KeyboardMode.DEFAULT)
                     {
                         // Sends the string for the current mode. It may be null when a mode has no
                         // mapping; the input bar then appends nothing.
@@ -229,7 +229,7 @@ namespace V
 
             Reaction charFinished = new Reaction
             {
-                ImpulseType = SceneObject.ImpulseType.StateChange,
+                ImpulseType = ImpulseType.StateChange,
                 Condition = delegate(ImpulseDetails details) {
                     // As soon as the press reaches full depth it reverses, giving a single 0.1 s
                     // in and out per activation.
@@ -297,7 +297,7 @@ namespace V
 
             Reaction Show = new Reaction
             {
-                ImpulseType = SceneObject.ImpulseType.Show,
+                ImpulseType = ImpulseType.Show,
                 Condition = delegate(ImpulseDetails details) {
                     return details.Visible == this;
                 },

@@ -1,8 +1,5 @@
 using System;
 using System.Collections.Generic;
-using V.IO;
-using static UserKeyboard;
-using static V.Model;
 
 namespace V
 {

@@ -1,4 +1,3 @@
-using static V.Model;
 
 namespace V
 {

@@ -1,7 +1,6 @@
 using Newtonsoft.Json;
 using System;
 using System.IO;
-using UnityEngine;
 
 namespace V {
   public class SystemController : MonoBehaviour {

@@ -1,4 +1,3 @@
-using FSG;
 using System;
 using System.Diagnostics;
 using System.Runtime.InteropServices;

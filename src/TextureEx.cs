@@ -1,4 +1,3 @@
-using FSG;
 using VShared;
 
 namespace V

@@ -65,7 +65,7 @@ namespace V
   /// </summary>
   public class TemporalTransitionReversal : TemporalTransition
   {
-    public TemporalTransition Source;
+    public Transition Source;
 
     public override float Apply(float time)
     {
@@ -81,14 +81,14 @@ namespace V
     public override void Begin()
     {
       // Copies the duration each time, so a later change to Source carries over.
-      duration = Source.duration;
+      duration = ((TemporalTransition)Source).duration;
       progress = 0;
       base.Begin();
     }
 
     public override void Pickup(Transition previous)
     {
-      duration = Source.duration;
+      duration = ((TemporalTransition)Source).duration;
       progress = 1.0f - ((TemporalTransition)previous).progress;
       base.Pickup(previous);
     }

@@ -1,5 +1,4 @@
 using System;
-using VRender;
 
 namespace V
 {

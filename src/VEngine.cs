@@ -204,7 +204,7 @@ namespace V
             // overwrite earlier keys with the same name, with Widgets .dds loaded last.
             foreach (string filePath in Directory.EnumerateFiles(Path.Combine(resourcePath), "*.dds"))
             {
-                int idx = filePath.LastIndexOf('\\') + 1;
+                int idx = filePath.LastIndexOfAny(new[] { '\\', '/' }) + 1;
                 string fileName = filePath.Substring(idx, filePath.Length - idx);
                 string key = fileName.Substring(0, fileName.LastIndexOf('.'));
                 Texture2D.textures[key] = VRender.singleton.CreateTextureFromFile(filePath);
@@ -212,7 +212,7 @@ namespace V
 
             foreach (string filePath in Directory.EnumerateFiles(Path.Combine(resourcePath), "*.png"))
             {
-                int idx = filePath.LastIndexOf('\\') + 1;
+                int idx = filePath.LastIndexOfAny(new[] { '\\', '/' }) + 1;
                 string fileName = filePath.Substring(idx, filePath.Length - idx);
                 string key = fileName.Substring(0, fileName.LastIndexOf('.'));
                 Texture2D.textures[key] = VRender.singleton.CreateTextureFromFile(filePath);
@@ -220,7 +220,7 @@ namespace V
 
             foreach(string filePath in Directory.EnumerateFiles(Path.Combine(resourcePath, "Characters"), "*.png"))
             {
-                int idx = filePath.LastIndexOf('\\') + 1;
+                int idx = filePath.LastIndexOfAny(new[] { '\\', '/' }) + 1;
                 string fileName = filePath.Substring(idx, filePath.Length - idx);
                 string key = fileName.Substring(0, fileName.LastIndexOf('.'));
                 Texture2D.textures[key] = VRender.singleton.CreateTextureFromFile(filePath);
@@ -228,7 +228,7 @@ namespace V
 
             foreach (string filePath in Directory.EnumerateFiles(Path.Combine(resourcePath, "Widgets"), "*.png"))
             {
-                int idx = filePath.LastIndexOf('\\') + 1;
+                int idx = filePath.LastIndexOfAny(new[] { '\\', '/' }) + 1;
                 string fileName = filePath.Substring(idx, filePath.Length - idx);
                 string key = fileName.Substring(0, fileName.LastIndexOf('.'));
                 Texture2D.textures[key] = VRender.singleton.CreateTextureFromFile(filePath);
@@ -236,7 +236,7 @@ namespace V
 
             foreach (string filePath in Directory.EnumerateFiles(Path.Combine(resourcePath, "Widgets"), "*.dds"))
             {
-                int idx = filePath.LastIndexOf('\\') + 1;
+                int idx = filePath.LastIndexOfAny(new[] { '\\', '/' }) + 1;
                 string fileName = filePath.Substring(idx, filePath.Length - idx);
                 string key = fileName.Substring(0, fileName.LastIndexOf('.'));
                 Texture2D.textures[key] = VRender.singleton.CreateTextureFromFile(filePath);
@@ -445,9 +445,8 @@ namespace V
                     foreach (Bookmark customBook in bookmarks)
                     {
                         // A custom bookmark is used only when no earlier bookmark has the same
-                        // url. It replaces the entry at its index, which must fall inside the
-                        // list. An index outside the list throws, and the catch below then skips
-                        // loading all bookmarks.
+                        // url. It is added to the list; SetBookmark places each by its index, so
+                        // a later bookmark for the same slot wins.
                         Bookmark currentBook = bookmarkList.Find((Bookmark testBookmark) =>
                         {
                             return testBookmark.url == customBook.url;
@@ -456,7 +455,7 @@ namespace V
                         if (currentBook == null)
                         {
                             // insert the bookmark
-                            bookmarkList[customBook.index] = customBook;
+                            bookmarkList.Add(customBook);
                         }
                     }
                 }
@@ -579,6 +578,7 @@ namespace V
                 if (!vDraw.eye)
                 {
                     Time.Update();
+                    VEngineCommon.Update();
 
                     if (browserActive && webPointer != null)
                     {
