@@ -48,8 +48,8 @@ namespace V.Tests
     [Fact]
     public void EveryMessageKindComesBackAsSent()
     {
-      var writer = new CircularBuffer("VTest-ipc", 8, 4096);
-      var reader = new CircularBuffer("VTest-ipc");
+      var writer = new CircularBuffer("VTest-ipc-" + System.Diagnostics.Process.GetCurrentProcess().Id, 8, 4096);
+      var reader = new CircularBuffer("VTest-ipc-" + System.Diagnostics.Process.GetCurrentProcess().Id);
       var key = new IPCKeyEvent { Modifiers = 2, NativeKeyCode = 13, Type = 1, WindowsKeyCode = 13, IsSystemKey = true };
       IPCMessage[] messages =
       {
