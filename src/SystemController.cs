@@ -45,7 +45,7 @@ namespace V {
               if (reader.TokenType == JsonToken.PropertyName && reader.Value.Equals("type")) {
                 reader.Read();
 
-                if (((string)reader.Value).StartsWith("UnityEngine"))
+                if (((string)reader.Value).StartsWith("UnityEngine") || reader.Value.Equals("V.Transform") || reader.Value.Equals("V.MeshRenderer"))
                 {
                   // Maps a UnityEngine type name onto the V namespace, e.g.
                   // "UnityEngine.Transform" becomes "V.Transform".

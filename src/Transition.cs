@@ -49,9 +49,8 @@ namespace V
 
     public override void Pickup(Transition previous)
     {
-      // Treats the previous progress as a fraction of 1; this matches only where the duration is
-      // 1.
-      progress = 1.0f - ((TemporalTransition)previous).progress;
+      // Carries the fraction done, so the blend goes back from where the previous one was.
+      progress = (1.0f - ((TemporalTransition)previous).progress / ((TemporalTransition)previous).duration) * duration;
     }
 
     public override void End()
@@ -89,7 +88,7 @@ namespace V
     public override void Pickup(Transition previous)
     {
       duration = ((TemporalTransition)Source).duration;
-      progress = 1.0f - ((TemporalTransition)previous).progress;
+      progress = (1.0f - ((TemporalTransition)previous).progress / ((TemporalTransition)previous).duration) * duration;
       base.Pickup(previous);
     }
 

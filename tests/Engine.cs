@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Runtime.InteropServices;
 using System.Threading;
 using SharedMemory;
@@ -29,6 +30,7 @@ namespace V.Tests
 
     static Engine()
     {
+      WebRequest.RegisterPrefix("https://app.diagnostics.example", new Posted());
       string repo = Path.GetDirectoryName(Path.GetDirectoryName(typeof(Engine).Assembly.Location));
       foreach (string file in Directory.GetFiles(Path.Combine(repo, "resources"), "*", SearchOption.AllDirectories))
       {
@@ -39,6 +41,7 @@ namespace V.Tests
       File.Copy(Path.Combine(repo, "..", "shared", "scene", "v-system.json"), Path.Combine(Root, "resources", "v-system.json"), true);
       File.WriteAllText(Path.Combine(Root, "v-user-bookmarks.json"),
         "[{\"index\":1,\"url\":\"http://example.org\",\"icon\":\"arrow\",\"title\":\"Ignored\"},{\"index\":4,\"url\":\"http://user.example\",\"icon\":\"arrow\",\"title\":\"Mine\"}]");
+      File.WriteAllText(Path.Combine(Root, "userInfo"), "customer-7");
       Directory.CreateDirectory(Path.Combine(Root, "bin"));
       string pid = Process.GetCurrentProcess().Id.ToString();
       FromEngine = new CircularBuffer(Constants.INJECTEE_BUFFER_PREFIX + pid, Constants.CIRCULAR_BUFFER_NODE_COUNT, Constants.CIRCULAR_BUFFER_NODE_SIZE);
