@@ -193,10 +193,9 @@ namespace V
                 }
             };
             focusState.Being = new TransitionBoundryPhase { Transition = focusState.Becoming, Boundry = TransitionBoundryPhase.BoundryType.END };
-            // Ceasing and NonBeing reuse the visible transition rather than the focus one, so
-            // losing focus runs the 0.18 s visible fade backwards while the focus modifier is no
-            // longer applied.
-            focusState.Ceasing = new TemporalTransitionReversal { Source = visibleState.Becoming };
+            // NonBeing holds the visible transition at its start; losing focus runs the focus fade
+            // backwards.
+            focusState.Ceasing = new TemporalTransitionReversal { Source = focusState.Becoming };
             focusState.NonBeing = new TransitionBoundryPhase { Transition = visibleState.Becoming, Boundry = TransitionBoundryPhase.BoundryType.START };
 
 

@@ -111,15 +111,14 @@ namespace V
                 }
                 else if (value == KeyboardMode.ALTERNATIVE && mode == KeyboardMode.ALTERNATIVE)
                 {
-                    // Leaving ALTERNATIVE lands in SHIFTED mode but shows default icons, so mode
-                    // and icons disagree until the next change.
+                    // Leaving ALTERNATIVE lands in SHIFTED mode with the shifted icons.
                     mode = KeyboardMode.SHIFTED;
 
                     foreach (List<Key> keyRow in keyRows)
                     {
                         foreach (Key key in keyRow)
                         {
-                            key.character.Icon = key.defaultIconName;
+                            key.character.Icon = key.shiftedIconName;
                         }
                     }
                 }

@@ -103,8 +103,8 @@ namespace V
             new InputKeyCheck { code = 59, shiftCode = 58, keyCode = KeyCode.Semicolon },
             new InputKeyCheck { code = 45, shiftCode = 95, keyCode = KeyCode.Underscore },
             new InputKeyCheck { code = 61, shiftCode = 43, keyCode = KeyCode.Equals },
-            new InputKeyCheck { code = 93, shiftCode = 125, keyCode = KeyCode.LeftBracket },
-            new InputKeyCheck { code = 91, shiftCode = 123, keyCode = KeyCode.RightBracket },
+            new InputKeyCheck { code = 91, shiftCode = 123, keyCode = KeyCode.LeftBracket },
+            new InputKeyCheck { code = 93, shiftCode = 125, keyCode = KeyCode.RightBracket },
             new InputKeyCheck { code = 92, shiftCode = 124, keyCode = KeyCode.Backslash },
             new InputKeyCheck { code = 96, shiftCode = 126, keyCode = KeyCode.BackQuote }
         };
