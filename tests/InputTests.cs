@@ -48,6 +48,7 @@ namespace V.Tests
       Engine.Run(0.5);
       Engine.Sent();
       Assert.False(Engine.Visible(pane) || Engine.Visible(menu) || VEngine.IsInputBlocked);
+      Assert.True(Engine.Find<Keyboard>().GetState(SceneObject.StateType.ACTIVE).IsOff() && pane.InputBar.GetState(SceneObject.StateType.ACTIVE).IsOff());
     }
 
     private static Key RowKey(int row, int column)
