@@ -230,11 +230,11 @@ namespace V
       fpsTrail[fpsTrail.Length - 1] = fps;
       float average = Average(fpsTrail);
 
-      // No status changes while initialAccum is below initialWait. initialAccum grows by one
-      // frame's deltaTime per assessment, not by the interval length.
+      // No status changes while initialAccum is below initialWait. initialAccum grows by the
+      // interval length per assessment.
       if (initialAccum < initialWait)
       {
-        initialAccum += Time.deltaTime;
+        initialAccum += updateInterval;
       }
       else if (average > 88f)
       {

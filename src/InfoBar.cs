@@ -182,9 +182,9 @@ public class InfoBar : SceneObject {
         Condition = (ImpulseDetails details) => visibleState.IsOn(),
 
         Action = (Impulse impulse, ImpulseDetails details) => {
-          // When the frame rate recovers while the menu is open, the bar hides at once instead of
-          // counting down.
-          if (isInvoked) visibleState.Cease(); // The MainMenu is still invoked. Don't hide InfoBar until MainMenu is dismissed.
+          // When the frame rate recovers while the menu is open, nothing happens here; the menu's
+          // hide restarts the countdown.
+          if (isInvoked) { } // The MainMenu is still invoked. Don't hide InfoBar until MainMenu is dismissed.
           else {
             expiredState.Reset();
             expiredState.Become();

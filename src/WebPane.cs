@@ -977,6 +977,7 @@ namespace V
                     foreach (var button in buttons)
                         showImpulse.Issue(new ImpulseDetails { Visible = button });
                     showImpulse.Issue(new ImpulseDetails { Visible = inputBar });
+                    new Impulse(WebPinOff).Issue(new ImpulseDetails());
                 }
             };
 
