@@ -12,9 +12,7 @@ namespace V.Tests
     /// </summary>
     private static void OpenPage()
     {
-      VRender.singleton.headRotation = Quaternion.identity;
-      Engine.RunUntil(() => Engine.Visible(Engine.Find<MainMenu>()), 20);
-      Engine.LookAway();
+      new Impulse(MainMenu.ShowMainMenu).Issue();
       Engine.Run(0.3);
       var tile = Engine.Find<MainMenu>().GetComponentsInChildren<App>()[0];
       new Impulse(ImpulseType.ActiveOn).Issue(new ImpulseDetails { Active = tile });

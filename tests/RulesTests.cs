@@ -74,9 +74,6 @@ namespace V.Tests
     [DllImport("VHook.dll")]
     private static extern int _GetInputBlocked();
 
-    [DllImport("VHook.dll")]
-    private static extern void SetTrackingState(float x, float y, float z, float w);
-
     [Fact]
     public void Job21_SetInputBlockedReachesTheHook()
     {
@@ -166,6 +163,8 @@ namespace V.Tests
     [Fact]
     public void Job26_SetEnabledFalseDrawsNothingAndShutDownStopsTheTapListener()
     {
+      new Impulse(InfoBar.ShowInfoBar).Issue();
+      Engine.Run(0.3);
       var screen = new StringWriter();
       var console = Console.Out;
       Console.SetOut(screen);
