@@ -199,11 +199,9 @@ namespace V
       focusOffReaction = new Reaction
       {
         ImpulseType = ImpulseType.FocusOn,
-        Condition = (details) => details.Focus != this,
+        Condition = (details) => details.Focus != this && focusState.IsOn(),
         Action = (impulse, details) => 
         { 
-          // This runs for every FocusOn aimed at another tile, so the render queues fall even if
-          // this tile was never focused.
           focusState.Cease();
           FaceMaterial.renderQueue -= 2;
           WedgeMaterial.renderQueue -= 2;

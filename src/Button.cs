@@ -273,9 +273,8 @@ namespace V
         ImpulseType = ImpulseType.FocusOn,
 
         Condition = delegate(ImpulseDetails details) {
-          // The condition is true for every FocusOn that names a different object, including one
-          // that names nothing.
-          return details.Focus != this;
+          // The IsOn check keeps the -2 from being applied to a button that never got the +2.
+          return details.Focus != this && focusState.IsOn();
         },
 
         Action = delegate(Impulse impulse, ImpulseDetails details) {

@@ -294,7 +294,7 @@ public class Icon : SceneObject {
           visibleState.Become();
           // Display the logo in the first view for a couple of seconds before morphing into ring.
           ((TemporalTransition)(visibleState.Becoming)).duration = 2.5F;
-          ((TemporalTransition)(dragState.Becoming)).duration = 1.0F;
+          ((TemporalTransition)(dragState.Ceasing)).duration = 1.0F;
           // Forcing Status skips transitions, so the logo starts at the raised pose in full focus
           // color.
           dragState.Status = State.StatusType.BEING;
@@ -342,7 +342,7 @@ public class Icon : SceneObject {
 
         Action = (Impulse impulse, ImpulseDetails details) => {
           ((TemporalTransition)(visibleState.Becoming)).duration = 0.2F;
-          ((TemporalTransition)(dragState.Becoming)).duration = 0.27F;
+          ((TemporalTransition)(dragState.Ceasing)).duration = 0.27F;
           // Normal durations are restored before initialized flips. From here on only the
           // initialized-guarded reactions respond.
           initialized = true; // All initialization is complete.

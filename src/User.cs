@@ -112,12 +112,12 @@ namespace V
         }
 
         /// <summary>
-        /// Keeps only yaw, negated, so the interface turns to face the head while pitch and roll
-        /// are dropped.
+        /// Keeps only yaw, so the interface turns to face the head while pitch and roll are
+        /// dropped.
         /// </summary>
         protected void ReRotateView()
         {
-            vinterface.localEulerAngles = new Vector3(0, -1 * this.localHead.transform.localEulerAngles.y, 0);
+            vinterface.localEulerAngles = new Vector3(0, this.localHead.transform.localEulerAngles.y, 0);
         }
 
         private Transform pivotTransform;

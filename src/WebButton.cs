@@ -243,7 +243,7 @@ namespace V
                 Condition = (details) =>
                 {
                     // this detects when the focus as switched from this button to another
-                    return details.Focus != this;
+                    return details.Focus != this && focusState.IsOn();
                 },
                 Action = (impulse, details) =>
                 {

@@ -1,0 +1,181 @@
+using System;
+using System.Linq;
+using System.Runtime.InteropServices;
+using VShared;
+using Xunit;
+
+namespace V.Tests
+{
+  public partial class Jobs
+  {
+    [DllImport("VHook.dll")]
+    private static extern int _GetInputBlocked();
+
+    private struct ImageDetails
+    {
+      public int Id;
+      public int Height;
+      public int Stride;
+      public int Width;
+    }
+
+    private static MainMenu Menu { get { return Engine.Find<MainMenu>(); } }
+    private static WebPane Pane { get { return Engine.Find<WebPane>(); } }
+    private static Library Shelf { get { return Engine.Find<Library>(); } }
+
+    private static State.StatusType Status(SceneObject o, SceneObject.StateType type)
+    {
+      return o.GetState(type).Status;
+    }
+
+    /// <summary>
+    /// Shows the info bar (Shift) and gazes at its icon until the main menu is open and takes input.
+    /// </summary>
+    private static void OpenMenu()
+    {
+      Engine.Press(KeyCode.LeftShift);
+      VRender.singleton.headRotation = Quaternion.identity;
+      Engine.RunUntil(() => Engine.Visible(Menu));
+      Engine.LookAway();
+      Engine.RunUntil(() => Status(Menu, SceneObject.StateType.ACTIVE) == State.StatusType.BEING);
+    }
+
+    /// <summary>
+    /// Presses a button as a hand's index trigger does.
+    /// </summary>
+    private static void Hand(string button, bool on = true)
+    {
+      new Impulse(on ? ImpulseType.ActiveOn : ImpulseType.ActiveOff).Issue(new ImpulseDetails { Active = GameObject.Find(button).GetComponent<SceneObject>() });
+      Engine.Run(0.3);
+    }
+
+    /// <summary>
+    /// Escape until the browser and the main menu have closed.
+    /// </summary>
+    private static void Home()
+    {
+      Engine.LookAway();
+      for (int i = 0; i < 6 && (Engine.Visible(Menu) || Engine.Visible(Pane)); i++)
+      {
+        Engine.Press(KeyCode.Escape);
+        Engine.Run(0.3);
+      }
+      Assert.False(Engine.Visible(Menu) || Engine.Visible(Pane) || Engine.Visible(Shelf) || VEngine.IsInputBlocked);
+      Engine.Sent();
+    }
+
+    private static string Title(App app)
+    {
+      var label = app.transform.parent.GetComponentInChildren<Label>();
+      return string.Concat(label.GetComponentsInChildren<Char>().Take(label.text.Length).Select(c => c.Character));
+    }
+
+    private static Material Face(SceneObject o)
+    {
+      return SceneObject.FindChild(o.gameObject, "Face").GetComponent<MeshRenderer>().material;
+    }
+
+    [Fact]
+    public void Job03_StartupFadesTheLogoIntoTheRingAndHidesTheInfoBar4sAfterShowingIt()
+    {
+      var icon = Engine.Find<Icon>();
+      var drag = icon.GetState(SceneObject.StateType.DRAG);
+      bool watching = true;
+      float settling = 0, settled = 0, shown = 0, hidden = 0;
+      new Reaction { ImpulseType = ImpulseType.StateChange, Condition = d => watching && d.State == drag,
+        Action = (i, d) => { if (d.ToState == State.StatusType.CEASING) settling = Time.time; else settled = Time.time; } };
+      new Reaction { ImpulseType = InfoBar.ShowInfoBar, Condition = d => watching, Action = (i, d) => shown = Time.time };
+      new Reaction { ImpulseType = InfoBar.HideInfoBar, Condition = d => watching, Action = (i, d) => hidden = Time.time };
+      Assert.True(GameObject.Find("Logo").activeInHierarchy);
+
+      Engine.RunUntil(() => icon.initialized);
+      Assert.True(GameObject.Find("Ring").activeInHierarchy && !GameObject.Find("Logo").activeInHierarchy);
+      Engine.RunUntil(() => hidden > 0);
+      watching = false;
+
+      // Issue 7.6: the logo settles over the 1.0 s set for the drag state's Ceasing.
+      Assert.InRange(settled - settling, 0.9f, 1.3f);
+      Assert.InRange(hidden - shown, 3.9f, 4.5f);
+      Assert.False(Engine.Visible(Engine.Find<InfoBar>()));
+    }
+
+    [Fact]
+    public void Job05_GazeAtTheIconOpensTheMainMenuAndBlocksInput()
+    {
+      Engine.Press(KeyCode.LeftShift);
+      VRender.singleton.headRotation = Quaternion.identity;
+      Engine.RunUntil(() => Engine.Visible(Menu));
+
+      Assert.True(VEngine.IsInputBlocked);
+      Assert.Equal(1, _GetInputBlocked());
+      Engine.LookAway();
+      // The icon gives way to the menu: it fades out in 0.45 s and then takes its rest pose again.
+      Engine.RunUntil(() => Status(Engine.Find<Icon>(), SceneObject.StateType.VISIBLE) == State.StatusType.NONBEING);
+      Engine.Press(KeyCode.F1);
+      Assert.False(Engine.Visible(Menu));
+      Assert.Equal(0, _GetInputBlocked());
+    }
+
+    [Fact]
+    public void Job06_MainMenuArrowsMoveFocusAndTheButtonsDoTheirPart()
+    {
+      OpenMenu();
+      var apps = Menu.GetComponentsInChildren<App>();
+      var top = Engine.Find<Button>("AwayButton");
+      Assert.Same(apps[0], Menu.CurrentFocus);
+
+      Engine.Press(KeyCode.RightArrow);
+      Assert.Same(apps[1], Menu.CurrentFocus);
+      // Issue 7.8: only the tile that had focus gives back its +2; the others keep their queues.
+      Engine.Run(0.3);
+      Assert.Equal(new[] { 4001, 4003, 4001, 5001, 5001 },
+        new[] { Face(apps[0]), Face(apps[1]), Face(apps[2]), Face(top), Face(Engine.Find<WebButton>("BackButton")) }.Select(m => m.renderQueue));
+      Engine.Press(KeyCode.UpArrow);
+      Assert.Null(Menu.CurrentFocus);
+      Assert.True(top.GetState(SceneObject.StateType.FOCUS).IsOn());
+      Engine.Press(KeyCode.DownArrow);
+      Assert.Same(apps[1], Menu.CurrentFocus);
+
+      Hand("WebButton");
+      Assert.True(Engine.Visible(Pane));
+      Hand("WebButton", false);
+      Assert.False(Engine.Visible(Pane));
+      Hand("LibraryButton");
+      Assert.True(Engine.Visible(Shelf) && Shelf.GetState(SceneObject.StateType.ACTIVE).IsOn());
+      Hand("LibraryButton", false);
+      Assert.False(Engine.Visible(Shelf));
+
+      Engine.Press(KeyCode.UpArrow);
+      Engine.Push("Submit");
+      Assert.False(Engine.Visible(Menu));
+      Assert.False(VEngine.IsInputBlocked);
+      Home();
+    }
+
+    [Fact]
+    public void Job07_BookmarksSetTileTitlesAndIcons()
+    {
+      var apps = Menu.GetComponentsInChildren<App>();
+
+      Assert.Equal(new[] { "EXAMPLE", "ORG", "NET", "MINE" }, new[] { apps[0], apps[1], apps[2], apps[4] }.Select(Title));
+      Assert.Equal("GenericWidget", Face(apps[0]).mainTexture.name);
+      Assert.Equal("arrow", Face(apps[4]).mainTexture.name);
+    }
+
+    [Fact]
+    public void Job08_EnterOnABookmarkShowsTheBrowserAndLoadsIt()
+    {
+      OpenMenu();
+      Engine.Sent();
+
+      Engine.Press(KeyCode.Return);
+      Assert.True(Engine.Visible(Pane));
+      Assert.Contains("{\"url\":\"http://example.com\"}", Engine.SentStrings());
+      Engine.Answer("pageLoaded");
+
+      Assert.True(Pane.GetState(SceneObject.StateType.ACTIVE).IsOn());
+      Assert.True(Engine.Find<Keyboard>().GetState(SceneObject.StateType.ENABLE).IsOn());
+      Home();
+    }
+  }
+}
