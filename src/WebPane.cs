@@ -825,6 +825,8 @@ namespace V
                     Pointer.SetActive(true);
                 }
             };
+            // The browser's "focusOff" ends text input the same way (setting the type again adds it).
+            inputFocusOffReaction.ImpulseType = InputFocusOff;
 
             // Stops an in-progress load and returns to focus, so the user can pick another target.
             Reaction cancelLoadReaction = new Reaction

@@ -1,6 +1,8 @@
 using System;
 using System.Linq;
+using System.Reflection;
 using System.Runtime.InteropServices;
+using SharedMemory;
 using VShared;
 using Xunit;
 
@@ -175,6 +177,137 @@ namespace V.Tests
 
       Assert.True(Pane.GetState(SceneObject.StateType.ACTIVE).IsOn());
       Assert.True(Engine.Find<Keyboard>().GetState(SceneObject.StateType.ENABLE).IsOn());
+      Home();
+    }
+
+    [Fact]
+    public void Job09_LibraryShowsNavigatesGivesInputBackAndSubmits()
+    {
+      // Nothing in the first commit fills the library (Library.SetBookmark is never called), so two
+      // of its tiles get urls here.
+      var tiles = Shelf.GetComponentsInChildren<App>();
+      tiles[0].SetURL("http://library.example");
+      tiles[1].SetURL("http://library.example/1");
+      OpenMenu();
+      Engine.Press(KeyCode.Return);
+      Engine.Answer("pageLoaded");
+      Assert.False(Menu.GetState(SceneObject.StateType.ACTIVE).IsOn());
+
+      Hand("LibraryButton");
+      Assert.True(Engine.Visible(Shelf));
+      Assert.Same(tiles[0], Shelf.CurrentFocus);
+      Engine.Press(KeyCode.RightArrow);
+      Assert.Same(tiles[1], Shelf.CurrentFocus);
+      Engine.Press(KeyCode.Escape);
+      Engine.Run(0.3);
+      Assert.False(Engine.Visible(Shelf));
+      Assert.True(Menu.GetState(SceneObject.StateType.ACTIVE).IsOn());
+
+      Hand("LibraryButton", false);
+      Engine.Press(KeyCode.Return);
+      Hand("LibraryButton");
+      Engine.Run(0.3);
+      Engine.Sent();
+      Engine.Push("Submit");
+      Assert.Contains("{\"url\":\"http://library.example/1\"}", Engine.SentStrings());
+      Hand("LibraryButton", false);
+      Home();
+    }
+
+    [Fact]
+    public void Job13_BrowserStopsGoesBackAndForwardClosesAndSwitchesTextInput()
+    {
+      Func<BrowserEvent.Type[]> events = () => Engine.Sent().OfType<IPCMessageBrowserEvent>().Select(m => m.data.type).ToArray();
+      var keyboard = Engine.Find<Keyboard>();
+      OpenMenu();
+      Engine.Press(KeyCode.RightArrow);
+      Engine.Press(KeyCode.Return);
+      Engine.Sent();
+      Engine.Press(KeyCode.Escape);
+      Assert.Equal(new[] { BrowserEvent.Type.STOP }, events());
+      Engine.Answer("pageLoaded");
+
+      foreach (var arrow in new[] { KeyCode.LeftArrow, KeyCode.RightArrow })
+      {
+        Engine.Press(KeyCode.Escape);
+        Engine.Press(KeyCode.DownArrow);
+        Engine.Press(arrow);
+        Engine.Run(0.3);
+        Engine.Push("Submit");
+        Assert.Equal(new[] { arrow == KeyCode.LeftArrow ? BrowserEvent.Type.BACK : BrowserEvent.Type.FORWARD }, events());
+        Engine.Answer("pageLoaded");
+      }
+      Engine.Push("XButton");
+      Assert.Equal(new[] { BrowserEvent.Type.BACK }, events());
+
+      Engine.Answer("focusOn");
+      Assert.True(Pane.GetState(SceneObject.StateType.ENABLE).IsOn() && keyboard.GetState(SceneObject.StateType.ACTIVE).IsOn());
+      Engine.Answer("focusOff");
+      Assert.False(Pane.GetState(SceneObject.StateType.ENABLE).IsOn() || keyboard.GetState(SceneObject.StateType.ACTIVE).IsOn());
+      Assert.True(Pane.GetState(SceneObject.StateType.ACTIVE).IsOn());
+
+      bool watching = true;
+      float pressed = 0, closed = 0;
+      new Reaction { ImpulseType = ImpulseType.ActiveOn, Condition = d => watching && d.Active == Pane.CloseButton, Action = (i, d) => pressed = Time.time };
+      new Reaction { ImpulseType = WebPane.HideBrowser, Condition = d => watching, Action = (i, d) => closed = Time.time };
+      Engine.Press(KeyCode.Escape);
+      Engine.Press(KeyCode.UpArrow);
+      Engine.Push("Submit");
+      Engine.RunUntil(() => closed > 0);
+      watching = false;
+      Assert.InRange(closed - pressed, 0.08f, 0.25f);
+      Engine.Run(0.3);
+      Assert.False(Engine.Visible(Pane));
+      Home();
+    }
+
+    [Fact]
+    public void Job14_AFrameInTheImageBufferReachesTheWebTexture()
+    {
+      OpenMenu();
+      Engine.Press(KeyCode.RightArrow);
+      Engine.Press(KeyCode.Return);
+      var details = new ImageDetails { Id = Environment.TickCount, Height = 1200, Stride = 4800, Width = 1200 };
+      // VImage-0 has one name for every process and tests running elsewhere make it anew, so the
+      // frame also goes to the one the engine opened (at the first page loaded).
+      var opened = typeof(VEngine).GetField("imageBuffer", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+      foreach (var image in new[] { Engine.Image, (BufferReadWrite)opened }.Where(b => b != null).Distinct())
+      {
+        Assert.True(image.AcquireWriteLock(1000));
+        image.Write(ref details, 0);
+        image.Write(ptr => Marshal.Copy(new byte[] { 7, 8, 9, 255 }, 0, ptr, 4), FastStructure<ImageDetails>.Size);
+        image.ReleaseWriteLock();
+      }
+
+      Engine.Answer("pageLoaded");
+
+      var texture = (Texture2D)VEngine.webMaterial.mainTexture;
+      Assert.Equal("web", texture.name);
+      Assert.Equal(new byte[] { 7, 8, 9, 255 }, VRender.singleton.webPixels[texture].Take(4));
+      Home();
+    }
+
+    [Fact]
+    public void Job19_RecenterAndRepositionPutTheInterfaceInFrontOfTheHead()
+    {
+      var view = GameObject.Find("OrientToUser").transform;
+      VRender.singleton.headPosition = new Vector3(0.2f, 0.6f, 0.3f);
+      VRender.singleton.headRotation = Quaternion.AngleAxis(40, new Vector3(0, 1, 0));
+
+      Engine.Push("Alt1");
+
+      Assert.True(Vector3.Distance(new Vector3(0.2f, 1.6f, -10.3f), view.localPosition) < 0.001f);
+      // The icon now lies straight ahead of the turned head: gazing opens the menu.
+      Engine.Press(KeyCode.LeftShift);
+      Engine.RunUntil(() => Engine.Visible(Menu));
+      Engine.LookAway();
+      VRender.singleton.headPosition = new Vector3(0, 0, 0);
+      Engine.Frame();
+      new Impulse(User.Reposition).Issue();
+      Assert.True(Vector3.Distance(new Vector3(0, 1, -10), view.localPosition) < 0.001f);
+      Engine.Push("Alt1");
+      Assert.True(Mathf.Abs(view.localEulerAngles.y) < 0.01f);
+      Engine.RunUntil(() => Status(Engine.Find<Icon>(), SceneObject.StateType.VISIBLE) == State.StatusType.NONBEING);
       Home();
     }
   }
