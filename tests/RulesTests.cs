@@ -71,9 +71,6 @@ namespace V.Tests
 
   public partial class Jobs
   {
-    [DllImport("VHook.dll")]
-    private static extern int _GetInputBlocked();
-
     [Fact]
     public void Job21_SetInputBlockedReachesTheHook()
     {
