@@ -825,8 +825,7 @@ namespace V
                     Pointer.SetActive(true);
                 }
             };
-            // The browser's "focusOff" ends text input the same way (setting the type again adds it).
-            inputFocusOffReaction.ImpulseType = InputFocusOff;
+            new Reaction { ImpulseType = InputFocusOff, Condition = inputFocusOffReaction.Condition, Action = inputFocusOffReaction.Action };
 
             // Stops an in-progress load and returns to focus, so the user can pick another target.
             Reaction cancelLoadReaction = new Reaction
