@@ -31,24 +31,6 @@ namespace V.Tests
       Engine.Run(0.3);
     }
 
-    /// <summary>
-    /// Back to HOME by Cancel, one step at a time: bar, page, pane (closes the browser), menu.
-    /// </summary>
-    private static void CloseToHome()
-    {
-      var pane = Engine.Find<WebPane>();
-      var menu = Engine.Find<MainMenu>();
-      for (int i = 0; i < 5 && (Engine.Visible(pane) || Engine.Visible(menu)); i++)
-      {
-        Engine.Press(KeyCode.Escape);
-        Engine.Run(0.3);
-      }
-      Engine.Run(0.5);
-      Engine.Sent();
-      Assert.False(Engine.Visible(pane) || Engine.Visible(menu) || VEngine.IsInputBlocked);
-      Assert.True(Engine.Find<Keyboard>().GetState(SceneObject.StateType.ACTIVE).IsOff() && pane.InputBar.GetState(SceneObject.StateType.ACTIVE).IsOff());
-    }
-
     private static Key RowKey(int row, int column)
     {
       return Engine.Find<Keyboard>().GetComponentsInChildren<KeyboardRow>()[row].GetComponentsInChildren<Key>()[column];
@@ -87,7 +69,7 @@ namespace V.Tests
       Assert.Contains(Engine.SentStrings(), s => s.Contains("\"HTTP://p\""));
       Assert.Equal("HTTP://P", row.Text);
       Engine.Answer("pageLoaded");
-      CloseToHome();
+      Home();
     }
 
     [Fact]
@@ -103,7 +85,7 @@ namespace V.Tests
       Engine.Frame();
 
       Assert.True(ground.material.color.a > 0.8f);
-      CloseToHome();
+      Home();
     }
 
     [Fact]
@@ -142,7 +124,7 @@ namespace V.Tests
       Engine.Press(KeyCode.LeftArrow);
       Engine.Press(KeyCode.UpArrow);
       Assert.Same(RowKey(2, 0), keyboard.CurrentFocus);
-      CloseToHome();
+      Home();
     }
 
     [Fact]
@@ -164,7 +146,7 @@ namespace V.Tests
 
       Assert.Equal(Keyboard.KeyboardMode.SHIFTED, Engine.Find<Keyboard>().Mode);
       Assert.Same(Char.GetTexture(key.shiftedIconName), face.mainTexture);
-      CloseToHome();
+      Home();
     }
 
     [Fact]
@@ -200,7 +182,7 @@ namespace V.Tests
       Assert.Equal("0.io", string.Concat(chars));
       Assert.Contains(sent.OfType<IPCMessageKeyEvent>(), k => k.data.Type == 1 && k.data.WindowsKeyCode == 13);
       Assert.Contains("{v-event-paste}", sent.OfType<IPCMessageString>().Select(m => m.message));
-      CloseToHome();
+      Home();
     }
 
     [Fact]
@@ -213,7 +195,7 @@ namespace V.Tests
 
       var codes = Engine.Sent().OfType<IPCMessageKeyEvent>().Where(k => k.data.Type == 3).Select(k => k.data.WindowsKeyCode);
       Assert.Equal(new[] { '[', ']' }, codes.Select(c => (char)c));
-      CloseToHome();
+      Home();
     }
   }
 }

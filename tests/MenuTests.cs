@@ -52,7 +52,7 @@ namespace V.Tests
     }
 
     /// <summary>
-    /// Escape until the browser and the main menu have closed.
+    /// Back to HOME by Cancel, one step at a time: bar, page, pane (closes the browser), menu.
     /// </summary>
     private static void Home()
     {
@@ -62,7 +62,9 @@ namespace V.Tests
         Engine.Press(KeyCode.Escape);
         Engine.Run(0.3);
       }
+      Engine.Run(0.5);
       Assert.False(Engine.Visible(Menu) || Engine.Visible(Pane) || Engine.Visible(Shelf) || VEngine.IsInputBlocked);
+      Assert.True(Engine.Find<Keyboard>().GetState(SceneObject.StateType.ACTIVE).IsOff() && Pane.InputBar.GetState(SceneObject.StateType.ACTIVE).IsOff());
       Engine.Sent();
     }
 
