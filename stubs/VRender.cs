@@ -1,6 +1,7 @@
 // Stand-in for the native renderer and tracking device, which are not rebuilt here. It makes
 // plain resource objects, takes the poses the host sets, and draws to the console: whenever the
-// set of renderers it would draw changes, it prints that change as one line.
+// set of renderers it would draw changes, or the texture of a drawn one, it prints that change as
+// one line. The web texture is named after the frame it holds: "web 1", "web 2", ...
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -22,7 +23,8 @@ namespace V
     public Quaternion rightHandRotation = Quaternion.identity;
     public readonly Dictionary<Texture2D, byte[]> webPixels = new Dictionary<Texture2D, byte[]>();
 
-    private HashSet<Renderer> drawn = new HashSet<Renderer>();
+    private Dictionary<Renderer, string> drawn = new Dictionary<Renderer, string>();
+    private int webFrames;
 
     public VRender(IntPtr context, IntPtr session, string resourcePath)
     {
@@ -54,16 +56,18 @@ namespace V
       var copy = new byte[stride * height];
       Marshal.Copy(pixels, copy, 0, copy.Length);
       webPixels[texture] = copy;
+      texture.name = "web " + ++webFrames;
     }
 
     public void DrawEye(VDraw draw)
     {
-      var now = new HashSet<Renderer>(Renderer.all.Where(r => visible && r.enabled && r.gameObject.activeInHierarchy
-        && r.sharedMaterial != null && r.sharedMaterial.color.a > 0));
-      if (now.SetEquals(drawn)) return;
-      Console.WriteLine("VRender:" + string.Concat(now.Except(drawn).Select(r => " +" + Describe(r)))
-        + string.Concat(drawn.Except(now).Select(r => " -" + Describe(r))));
+      var now = Renderer.all.Where(r => visible && r.enabled && r.gameObject.activeInHierarchy
+        && r.sharedMaterial != null && r.sharedMaterial.color.a > 0).ToDictionary(r => r, Describe);
+      var changes = string.Concat(now.Where(d => !drawn.ContainsKey(d.Key)).Select(d => " +" + d.Value))
+        + string.Concat(now.Where(d => drawn.ContainsKey(d.Key) && drawn[d.Key] != d.Value).Select(d => " ~" + d.Value))
+        + string.Concat(drawn.Where(d => !now.ContainsKey(d.Key)).Select(d => " -" + d.Value));
       drawn = now;
+      if (changes.Length > 0) Console.WriteLine("VRender:" + changes);
     }
 
     private static string Describe(Renderer renderer)

@@ -284,7 +284,7 @@ namespace V.Tests
       Engine.Answer("pageLoaded");
 
       var texture = (Texture2D)VEngine.webMaterial.mainTexture;
-      Assert.Equal("web", texture.name);
+      Assert.StartsWith("web ", texture.name);
       Assert.Equal(new byte[] { 7, 8, 9, 255 }, VRender.singleton.webPixels[texture].Take(4));
       Home();
     }
