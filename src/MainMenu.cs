@@ -205,11 +205,21 @@ public class MainMenu : SceneObject
 			Condition=(details)=>details.Active==this, 
 			Action=(impulse, details)=>{
 				activeState.Become();
+				// Input comes back from the library: its tiles took the focus, so the menu's last
+				// focus, a tile or the top button, takes it again.
+				focusOnImpulse.Issue(new ImpulseDetails{Focus = (object)CurrentFocus ?? Top});
 			}
 		};
 
 		// Loading an app takes input away from the menu without hiding it.
 		Reaction cease = new Reaction{ ImpulseType = WebPane.LoadApp, Condition=(details)=>activeState.IsOn(),
+			Action=(impulse, details)=>{
+				activeState.Cease();
+			}
+		};
+
+		// Showing the library takes input away too; the library's Cancel hands it back.
+		Reaction ceaseForLibrary = new Reaction{ ImpulseType = Library.ShowLibrary, Condition=(details)=>activeState.IsOn(),
 			Action=(impulse, details)=>{
 				activeState.Cease();
 			}

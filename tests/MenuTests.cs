@@ -139,6 +139,8 @@ namespace V.Tests
       Assert.True(top.GetState(SceneObject.StateType.FOCUS).IsOn());
       Engine.Press(KeyCode.DownArrow);
       Assert.Same(apps[1], Menu.CurrentFocus);
+      Engine.Press(KeyCode.LeftArrow);
+      Assert.Same(apps[0], Menu.CurrentFocus);
 
       Hand("WebButton");
       Assert.True(Engine.Visible(Pane));
@@ -146,11 +148,11 @@ namespace V.Tests
       Assert.False(Engine.Visible(Pane));
       Hand("LibraryButton");
       Assert.True(Engine.Visible(Shelf) && Shelf.GetState(SceneObject.StateType.ACTIVE).IsOn());
+      Assert.True(Menu.GetState(SceneObject.StateType.ACTIVE).IsOff());
       Hand("LibraryButton", false);
       Assert.False(Engine.Visible(Shelf));
 
-      Engine.Press(KeyCode.UpArrow);
-      Engine.Push("Submit");
+      Hand("AwayButton");
       Assert.False(Engine.Visible(Menu));
       Assert.False(VEngine.IsInputBlocked);
       Home();
@@ -186,34 +188,46 @@ namespace V.Tests
     public void Job09_LibraryShowsNavigatesGivesInputBackAndSubmits()
     {
       // Nothing in the first commit fills the library (Library.SetBookmark is never called), so two
-      // of its tiles get urls here.
+      // of its tiles get urls here. The top button becomes the LibraryButton, as a scene may name it.
       var tiles = Shelf.GetComponentsInChildren<App>();
       tiles[0].SetURL("http://library.example");
       tiles[1].SetURL("http://library.example/1");
-      OpenMenu();
-      Engine.Press(KeyCode.Return);
-      Engine.Answer("pageLoaded");
-      Assert.False(Menu.GetState(SceneObject.StateType.ACTIVE).IsOn());
+      var top = GameObject.Find("AwayButton");
+      var bottom = GameObject.Find("LibraryButton");
+      bottom.name = "BottomLibraryButton";
+      top.name = "LibraryButton";
+      try
+      {
+        OpenMenu();
+        Engine.Press(KeyCode.UpArrow);
+        Engine.Press(KeyCode.Return);
+        Engine.Run(0.3);
+        Assert.True(Engine.Visible(Shelf));
+        Assert.True(Menu.GetState(SceneObject.StateType.ACTIVE).IsOff());
+        Assert.Same(tiles[0], Shelf.CurrentFocus);
+        Engine.Press(KeyCode.RightArrow);
+        Assert.Same(tiles[1], Shelf.CurrentFocus);
+        Engine.Press(KeyCode.Escape);
+        Engine.Run(0.3);
+        Assert.False(Engine.Visible(Shelf));
+        Assert.True(Engine.Visible(Menu) && Menu.GetState(SceneObject.StateType.ACTIVE).IsOn());
+        Engine.Press(KeyCode.DownArrow);
+        Assert.Same(Menu.GetComponentsInChildren<App>()[1], Menu.CurrentFocus);
 
-      Hand("LibraryButton");
-      Assert.True(Engine.Visible(Shelf));
-      Assert.Same(tiles[0], Shelf.CurrentFocus);
-      Engine.Press(KeyCode.RightArrow);
-      Assert.Same(tiles[1], Shelf.CurrentFocus);
-      Engine.Press(KeyCode.Escape);
-      Engine.Run(0.3);
-      Assert.False(Engine.Visible(Shelf));
-      Assert.True(Menu.GetState(SceneObject.StateType.ACTIVE).IsOn());
-
-      Hand("LibraryButton", false);
-      Engine.Press(KeyCode.Return);
-      Hand("LibraryButton");
-      Engine.Run(0.3);
-      Engine.Sent();
-      Engine.Push("Submit");
-      Assert.Contains("{\"url\":\"http://library.example/1\"}", Engine.SentStrings());
-      Hand("LibraryButton", false);
-      Home();
+        Engine.Press(KeyCode.UpArrow);
+        Engine.Press(KeyCode.Return);
+        Engine.Run(0.6);
+        Engine.Sent();
+        Engine.Press(KeyCode.Return);
+        Assert.Equal(new[] { "{\"url\":\"http://library.example/1\"}" }, Engine.SentStrings().Where(m => m.Contains("url")));
+        Engine.Answer("pageLoaded");
+        Home();
+      }
+      finally
+      {
+        top.name = "AwayButton";
+        bottom.name = "LibraryButton";
+      }
     }
 
     [Fact]
