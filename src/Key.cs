@@ -32,6 +32,8 @@ namespace V
 
         private Material FaceMaterial;
 
+        private Material CharMaterial;
+
         /// <summary>
         /// Shared across every key: maps input strings to icon names. The first key that registers
         /// an input wins.
@@ -112,6 +114,7 @@ namespace V
                 },
                 SetLiveValue = delegate (float value) {
                     FaceMaterial.color = new Color(FaceMaterial.color.r, FaceMaterial.color.g, FaceMaterial.color.b, value);
+                    CharMaterial.color = new Color(CharMaterial.color.r, CharMaterial.color.g, CharMaterial.color.b, value);
                 }
             };
             
@@ -365,6 +368,7 @@ namespace V
         protected override void Construct()
         {
             character = GetComponentInChildren<Char>();
+            CharMaterial = character.GetComponent<MeshRenderer>().material;
             keyboard = GameObject.FindObjectOfType<Keyboard>();
 
             MeshRenderer WedgeRenderer = FindChild("Wedge").GetComponentInChildren<MeshRenderer>();

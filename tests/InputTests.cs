@@ -135,6 +135,8 @@ namespace V.Tests
       OpenPage();
       FocusBar();
       Engine.Push("Submit");
+      Engine.Run(0.3);
+      Assert.Equal(1f, face.color.a);
       Engine.Press(KeyCode.DownArrow);
       Engine.Press(KeyCode.LeftArrow);
       Engine.Run(0.3);
