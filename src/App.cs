@@ -276,7 +276,7 @@ namespace V
         SetTitle(title);
         // Keeps the label text above the wedge at 4000 and the face at 4001, even after focus adds
         // 2.
-        label.TextMaterials.ForEach(material => material.renderQueue = 4002);
+        label.TextMaterials.ForEach(material => material.renderQueue = 4004);
       }
     }
 

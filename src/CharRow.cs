@@ -17,7 +17,7 @@ namespace V
     protected GameObject Cursor;
 
     // Private instance members
-    private string text;
+    private string text = "";
 
     // Property Accessors
     public string Text

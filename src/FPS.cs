@@ -205,9 +205,9 @@ namespace V
       if (timeleft <= 0.0)
       {
         float fpsReading = accum/frames;
-        // The reading is rounded to three digits, with a leading zero blanked. For example, 72.4
-        // shows " 72".
-        string theReadingStr = string.Format("{0:000}", fpsReading);
+        // The reading is rounded to three digits, with a leading zero blanked, and capped at 999.
+        // For example, 72.4 shows " 72".
+        string theReadingStr = string.Format("{0:000}", Math.Min(fpsReading, 999f));
 
         digit1.Icon = ((theReadingStr.Substring(0, 1) == "0") ? "Space" : theReadingStr.Substring(0, 1));
         digit2.Icon = theReadingStr.Substring(1, 1);

@@ -613,7 +613,7 @@ namespace V
 			if ((Side == "Left" && this.leftGripTriggerUnset) ||
 				(Side == "Right" && this.rightGripTriggerUnset)) {
 				if (scaling) {// Unscale
-					(new Impulse(ImpulseType.DragStop)).Issue(new ImpulseDetails{Drag = _focusingWebPane});
+					(new Impulse(ImpulseType.DragStop)).Issue(new ImpulseDetails{Drag = Other.HoldingWebPane});
 					scaling = false;
 				}
 				if (_holdingWebPane != null) { // Release

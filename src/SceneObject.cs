@@ -25,7 +25,8 @@ public class SceneObject : MonoBehaviour
 	/// </summary>
 	protected void Set(string id)
 	{
-		m_registry.Remove(m_id);
+		if(m_id != null)
+			m_registry.Remove(m_id);
 		m_id = id;
 		m_registry[m_id] = this;
 	}
@@ -119,10 +120,10 @@ public class SceneObject : MonoBehaviour
 			{
 				js.WritePropertyName(field.Name);
 				System.Array sceneObjects = (System.Array)field.GetValue(this);
-				// An empty array writes its property name with no value.
-				if(sceneObjects.Length>0)
+				// A null array is written as an empty one.
+				js.WriteStartArray();
+				if(sceneObjects != null)
 				{
-					js.WriteStartArray();
 					foreach(var obj in sceneObjects)
 					{
 						if(obj==null)
@@ -137,8 +138,8 @@ public class SceneObject : MonoBehaviour
 						else
 							js.WriteValue(obj.ToString());
 					}
-					js.WriteEndArray();
 				}
+				js.WriteEndArray();
 			}
 			else if(field.FieldType.IsPrimitive)
 			{
@@ -159,14 +160,14 @@ public class SceneObject : MonoBehaviour
 				js.WritePropertyName(field.Name);
 				Texture t = (Texture)field.GetValue(this);
 				// Textures are stored by name only, not by pixel data.
-				js.WriteValue(t.name);
+				js.WriteValue(t == null ? null : t.name);
 			}
 			else
 			{
 				js.WritePropertyName(field.Name);
 				object obj = field.GetValue(this);
 				if(obj==null)
-					js.WriteValue("null");
+					js.WriteNull();
 				else
 					js.WriteValue(obj.ToString());
 			}
@@ -193,16 +194,20 @@ public class SceneObject : MonoBehaviour
 				{
 					var field = this.GetType().GetField(fieldName);
 					// Arrays are rebuilt at the read length; scene object elements are filled
-					// later by AssignReferences.
+					// later by AssignReferences, other elements from the values read.
 					if(field.FieldType.IsArray)
 					{
 						reader.Read();
 						int i = 0;
+						var values = new List<object>();
 						while(reader.Read())
 						{
 							if(reader.TokenType==JsonToken.EndArray) // end of array
 							{
-								field.SetValue(this, System.Array.CreateInstance(field.FieldType.GetElementType(), i));
+								var array = System.Array.CreateInstance(field.FieldType.GetElementType(), i);
+								for(int j = 0; j < values.Count; j++)
+									array.SetValue(Convert.ChangeType(values[j], field.FieldType.GetElementType()), j);
+								field.SetValue(this, array);
 								break;
 							}
 							else if(field.FieldType.GetElementType().IsSubclassOf(typeof(SceneObject)))
@@ -211,13 +216,15 @@ public class SceneObject : MonoBehaviour
 								// EndArray.
 								m_referenceList.Add(new ReferenceItem(field, i, (string)reader.Value));
 							}
+							else
+								values.Add(reader.Value);
 							i++;
 						}
 					}
-					else if(field.FieldType.IsSubclassOf(typeof(Texture2D)))
+					else if(typeof(Texture2D).IsAssignableFrom(field.FieldType))
 					{
 						reader.Read();
-						var tex = TextureEx.CreateFromFile(reader.Value.ToString());
+						var tex = reader.Value == null ? null : TextureEx.CreateFromFile(reader.Value.ToString());
 						field.SetValue(this, tex);
 					}
 					else if(field.FieldType.IsPrimitive)
@@ -226,7 +233,7 @@ public class SceneObject : MonoBehaviour
 						if(field.FieldType==typeof(float))
 							field.SetValue(this, Convert.ToSingle(reader.Value));
 						else
-							field.SetValue(this, reader.Value);
+							field.SetValue(this, Convert.ChangeType(reader.Value, field.FieldType));
 					}
 					else if(field.FieldType == typeof(string))
 					{
@@ -331,7 +338,7 @@ public class SceneObject : MonoBehaviour
 	public virtual bool IsFocusable()
 	{
 		// Objects without a visible state count as always focusable.
-		return GetState(StateType.VISIBLE)==null || GetState(StateType.VISIBLE).IsOn();
+		return !HasState(StateType.VISIBLE) || GetState(StateType.VISIBLE).IsOn();
 	}
 
 	protected void DelayedImpulse(Impulse impulse, ImpulseDetails details, float delay)

@@ -76,10 +76,11 @@ namespace V {
                   // file again on Start.
                   if (!reader.Value.Equals("V.SaveController"))
                   {
-                    // Type.GetType needs a name resolvable from this assembly; an unknown name
-                    // yields null here.
-                    Component component = gameObject.AddComponent(Type.GetType((string)reader.Value));
-                    if (component.GetType().IsSubclassOf(typeof(SceneObject))) {
+                    // Type.GetType needs a name resolvable from this assembly; a component of
+                    // an unknown type is skipped.
+                    Type type = Type.GetType((string)reader.Value);
+                    Component component = type == null ? null : gameObject.AddComponent(type);
+                    if (component != null && component.GetType().IsSubclassOf(typeof(SceneObject))) {
                       ((SceneObject)component).FromJson(reader);
                     }
                   }

@@ -355,7 +355,7 @@ namespace V
 
                         Thread.Sleep(15);
                     }
-                }).Start();
+                }) { IsBackground = true }.Start();
 
                 systemObject               = new GameObject();
                 systemObject.transform.position = new Vector3(0.0f, 1.0f, -10.0f);
@@ -551,9 +551,9 @@ namespace V
                                 imageDetails.Stride);
                         }, FastStructure<ImageDetails>.Size);
                     }
+                    imageBuffer.ReleaseReadLock();
                 }
 
-                imageBuffer.ReleaseReadLock();
                 webMaterial.mainTexture = webTex;
 
             }

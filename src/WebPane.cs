@@ -835,6 +835,7 @@ namespace V
                 Action = (impulse, details) => 
                 {
                     IsLoading = false;
+                    lastLoaded = null;
                     VEngine.BrowserStop();
                     focusState.Become();
                 }

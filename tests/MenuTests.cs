@@ -131,9 +131,11 @@ namespace V.Tests
       Engine.Press(KeyCode.RightArrow);
       Assert.Same(apps[1], Menu.CurrentFocus);
       // Issue 7.8: only the tile that had focus gives back its +2; the others keep their queues.
+      // Issue 19.22: the focused tile's label draws above its face.
       Engine.Run(0.3);
-      Assert.Equal(new[] { 4001, 4003, 4001, 5001, 5001 },
-        new[] { Face(apps[0]), Face(apps[1]), Face(apps[2]), Face(top), Face(Engine.Find<WebButton>("BackButton")) }.Select(m => m.renderQueue));
+      Assert.Equal(new[] { 4001, 4003, 4001, 5001, 5001, 4004 },
+        new[] { Face(apps[0]), Face(apps[1]), Face(apps[2]), Face(top), Face(Engine.Find<WebButton>("BackButton")),
+          apps[1].transform.parent.GetComponentInChildren<Label>().TextMaterials[0] }.Select(m => m.renderQueue));
       Engine.Press(KeyCode.UpArrow);
       Assert.Null(Menu.CurrentFocus);
       Assert.True(top.GetState(SceneObject.StateType.FOCUS).IsOn());
@@ -236,11 +238,18 @@ namespace V.Tests
       Func<BrowserEvent.Type[]> events = () => Engine.Sent().OfType<IPCMessageBrowserEvent>().Select(m => m.data.type).ToArray();
       var keyboard = Engine.Find<Keyboard>();
       OpenMenu();
+      // The icon finishes fading out, so it is back at rest to be gazed at again.
+      Engine.Run(0.5);
       Engine.Press(KeyCode.RightArrow);
       Engine.Press(KeyCode.Return);
       Engine.Sent();
       Engine.Press(KeyCode.Escape);
       Assert.Equal(new[] { BrowserEvent.Type.STOP }, events());
+      // Issue 19.12: the stopped address loads again when it is entered again.
+      Home();
+      OpenMenu();
+      Engine.Press(KeyCode.Return);
+      Assert.Contains("{\"url\":\"http://example.org\"}", Engine.SentStrings());
       Engine.Answer("pageLoaded");
 
       foreach (var arrow in new[] { KeyCode.LeftArrow, KeyCode.RightArrow })

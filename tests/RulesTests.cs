@@ -69,6 +69,29 @@ namespace V.Tests
     }
   }
 
+  /// <summary>
+  /// A component whose type the engine's assembly does not hold.
+  /// </summary>
+  public class Foreign : MonoBehaviour
+  {
+    public Foreign(GameObject g) : base(g) { }
+  }
+
+  /// <summary>
+  /// A scene object with a field of each kind the saved form reads.
+  /// </summary>
+  public class Kinds : SceneObject
+  {
+    public int count;
+    public float[] values;
+    public string[] none;
+    public Texture2D picture;
+    public Texture2D blank;
+    public string note;
+
+    public Kinds(GameObject g) : base(g) { }
+  }
+
   public partial class Jobs
   {
     [Fact]
@@ -108,6 +131,7 @@ namespace V.Tests
       tile.transform.localRotation = Quaternion.AngleAxis(30, Vector3.right);
       tile.transform.localScale = new Vector3(2, 2, 2);
       tile.AddComponent<MeshRenderer>();
+      tile.AddComponent<Foreign>();
       var app = tile.AddComponent<App>();
       app.url = "http://saved.example";
       app.iconName = "arrow";
@@ -119,6 +143,7 @@ namespace V.Tests
       loaded.SetActive(false);
       loaded.AddComponent<SystemController>().ReadFrom(file);
 
+      // Issue 19.9: a component of a type the engine does not know is skipped; the rest loads.
       var copy = SceneObject.FindChild(loaded, "tile");
       Assert.Equal("job23", loaded.name);
       Assert.Equal(new[] { typeof(Transform), typeof(MeshRenderer), typeof(App) }, copy.GetComponents<Component>().Select(c => c.GetType()));
@@ -127,7 +152,42 @@ namespace V.Tests
       Assert.Equal(tile.transform.localScale, copy.transform.localScale);
       Assert.Equal("whiteSquare", copy.GetComponent<MeshRenderer>().material.mainTexture.name);
       Assert.Equal("http://saved.example arrow", copy.GetComponent<App>().url + " " + copy.GetComponent<App>().iconName);
+      // Issue 20.38: an unset string loads back as null, not as the text "null".
+      Assert.Null(copy.GetComponent<App>().title);
       Assert.NotNull(SceneObject.FindChild(copy, "leaf"));
+    }
+
+    [Fact]
+    public void Job23_NumbersArraysTexturesAndNullsComeBackAsWritten()
+    {
+      Engine.LookAway();
+      var holder = new GameObject();
+      holder.SetActive(false);
+      var saved = holder.AddComponent<Kinds>();
+      saved.count = 3;
+      saved.values = new[] { 1.5f, 2f };
+      saved.picture = new Texture2D { name = "job23-picture" };
+      var text = new StringWriter();
+      using (var writer = new Newtonsoft.Json.JsonTextWriter(text))
+      {
+        writer.WriteStartObject();
+        saved.toJson(writer);
+        writer.WriteEndObject();
+      }
+
+      var reader = new Newtonsoft.Json.JsonTextReader(new StringReader(text.ToString()));
+      reader.Read();
+      var loaded = holder.AddComponent<Kinds>();
+      loaded.FromJson(reader);
+
+      // Issues 19.18, 19.24, 19.25, 20.27 to 20.29: ints, array values, textures and unset
+      // arrays and textures all make the round trip.
+      Assert.Equal(3, loaded.count);
+      Assert.Equal(new[] { 1.5f, 2f }, loaded.values);
+      Assert.Empty(loaded.none);
+      Assert.Equal("job23-picture", loaded.picture.name);
+      Assert.Null(loaded.blank);
+      Assert.Null(loaded.note);
     }
 
     [Fact]
