@@ -282,19 +282,19 @@ namespace V
 
     protected override void Construct() 
     { 
-      var Wedge = FindChild("Wedge").GetComponentInChildren<MeshRenderer>();
-      WedgeMaterial = Wedge.material;
+      var wedgeRenderer = FindChild("Wedge").GetComponentInChildren<MeshRenderer>();
+      WedgeMaterial = wedgeRenderer.material;
       // This colour is overwritten below by the 0.6 alpha assignment on the same material.
       WedgeMaterial.color = new Color(0, 0, 0, 0.8f);
       WedgeMaterial.renderQueue = 4000;
-      Renderers.Add(Wedge);
+      Renderers.Add(wedgeRenderer);
 
 
-      var Face = FindChild("Face").GetComponentInChildren<MeshRenderer>();
-      FaceMaterial = Face.material;
+      var faceRenderer = FindChild("Face").GetComponentInChildren<MeshRenderer>();
+      FaceMaterial = faceRenderer.material;
       FaceMaterial.color = new Color(1, 1, 1, 1);
       FaceMaterial.renderQueue = 4001;
-      Renderers.Add(Face);
+      Renderers.Add(faceRenderer);
 
       // Looks for the label on the parent, so it can be shared with sibling objects.
       label = transform.parent.GetComponentInChildren<Label>();
@@ -303,9 +303,9 @@ namespace V
       AllApps.Add(this);
 
       // Throws if no mesh is registered under this key.
-      Wedge.mesh = Mesh.meshes["wedge"];
+      wedgeRenderer.mesh = Mesh.meshes["wedge"];
 
-      Wedge.material.color = new Color(0, 0, 0, 0.6f);
+      wedgeRenderer.material.color = new Color(0, 0, 0, 0.6f);
       GameObject wedge = FindChild("Wedge");
       wedge.transform.localRotation = Quaternion.identity;
       wedge.transform.localPosition = new Vector3(0f, 0.042f, 0f);

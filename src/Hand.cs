@@ -212,14 +212,14 @@ namespace V
 				this.Side = "Right";
 			}
 			// Store Transform of the MeshRenderer Component so we know where the Hand is.
-			MeshRenderer spriteRendererHand = gameObject.GetComponentInChildren<MeshRenderer>();
+			MeshRenderer tipRenderer = gameObject.GetComponentInChildren<MeshRenderer>();
 			// We have no default Mesh, so here we assign a Mesh that we know is available to be drawn.
-			spriteRendererHand.mesh = Mesh.meshes ["sphere"];
+			tipRenderer.mesh = Mesh.meshes ["sphere"];
 			// Colour the thing, and make it visible above some background Meshs.
-			spriteRendererHand.material.color = new Color(1.0f, 1.0f, 1.0f, 0.8f);
+			tipRenderer.material.color = new Color(1.0f, 1.0f, 1.0f, 0.8f);
 			// A render queue above 5000 makes the tip draw after ordinary geometry, so it shows
 			// over background meshes.
-			spriteRendererHand.material.renderQueue = 5001;
+			tipRenderer.material.renderQueue = 5001;
 			Tip.gameObject.SetActive(false);
 		}
 		/// Called by the constructor, implements construction of this SceneObject.
@@ -229,7 +229,7 @@ namespace V
 		{
 			// Always initialise the base first, so that standard methods and state become available.
 			base.Init();
-			Reaction a = new Reaction {
+			Reaction showMainMenuReaction = new Reaction {
 				ImpulseType = MainMenu.ShowMainMenu,
 				Action = delegate (Impulse impulse, ImpulseDetails details) {
 					// The tip is shown with the main menu only once the hands have become active
@@ -237,19 +237,19 @@ namespace V
 					if(User.HandsActive) Tip.gameObject.SetActive (true);
 				}
 			};
-			Reaction b = new Reaction {
+			Reaction hideMainMenuReaction = new Reaction {
 				ImpulseType = MainMenu.HideMainMenu,
 				Action = delegate (Impulse impulse, ImpulseDetails details) {
 					Tip.gameObject.SetActive (false);
 				}
 			};
-			Reaction r = new Reaction {
+			Reaction showHandsReaction = new Reaction {
 				ImpulseType = ShowHands,
 				Action = delegate (Impulse impulse, ImpulseDetails details) {
 					Tip.gameObject.SetActive (true);
 				}
 			};
-			Reaction r2 = new Reaction {
+			Reaction hideHandsReaction = new Reaction {
 				ImpulseType = HideHands,
 				Action = delegate (Impulse impulse, ImpulseDetails details) {
 					Tip.gameObject.SetActive (false);

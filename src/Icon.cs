@@ -89,16 +89,16 @@ public class Icon : SceneObject {
         SetLiveValue = (float value) => { if (value != transform.localEulerAngles.x) transform.localEulerAngles = new Vector3(value, 0F, 0F); }
       };
 
-      // Create the proportionality constant property.
+      // Create the scale property.
 
-      var proportionalityProperty = new FloatProperty() {
+      var scaleProperty = new FloatProperty() {
         GetBaseValue = () => 1F,
         SetLiveValue = (float value) => { if (value != transform.localScale.x) transform.localScale = new Vector3(value, value, value); }
       };
 
       // Create the fill scale property.
 
-      var fillOpacityProperty = new FloatProperty() {
+      var fillScaleProperty = new FloatProperty() {
         GetBaseValue = () => 1F,
         SetLiveValue = (float value) => { if (value != RingFill.transform.localScale.x) RingFill.transform.localScale = new Vector3(value, value, value); }
       };
@@ -133,7 +133,7 @@ public class Icon : SceneObject {
             new SmoothStepModifier() { Property = colorRedProperty, start = 0F, finish = 0.0117F, mode = Modifier.Mode.SUBTRACTIVE },
             new SmoothStepModifier() { Property = colorGreenProperty, start = 0F, finish = 0.8823F, mode = Modifier.Mode.SUBTRACTIVE },
             new SmoothStepModifier() { Property = colorBlueProperty, start = 0F, finish = 0.2862F, mode = Modifier.Mode.SUBTRACTIVE },
-            new LinearModifier() { Property = fillOpacityProperty, start = 0.02F, finish = 2F, mode = Modifier.Mode.ABSOLUTE }
+            new LinearModifier() { Property = fillScaleProperty, start = 0.02F, finish = 2F, mode = Modifier.Mode.ABSOLUTE }
           }
         }
       };
@@ -254,9 +254,9 @@ public class Icon : SceneObject {
         }
       };
 
-      // Define the initial drag state reaction.
+      // Define the hidden drag state reaction.
 
-      var initialDragStateReaction = new Reaction() {
+      var hiddenDragStateReaction = new Reaction() {
         ImpulseType = ImpulseType.StateChange,
 
         Condition = (ImpulseDetails details) => (initialized && details.State == visibleState && details.ToState == State.StatusType.NONBEING),
@@ -335,7 +335,7 @@ public class Icon : SceneObject {
 
       // Define the initial drag state reaction.
 
-      var initialDragStateReaction0 = new Reaction() {
+      var initialDragStateReaction = new Reaction() {
         ImpulseType = ImpulseType.StateChange,
 
         Condition = (ImpulseDetails details) => (!initialized && details.State == dragState && details.ToState == State.StatusType.NONBEING),
@@ -367,8 +367,8 @@ public class Icon : SceneObject {
       Properties.Add(positionYProperty);
       Properties.Add(positionZProperty);
       Properties.Add(rotateXProperty);
-      Properties.Add(proportionalityProperty);
-      Properties.Add(fillOpacityProperty);
+      Properties.Add(scaleProperty);
+      Properties.Add(fillScaleProperty);
     }
 
     protected override void Construct() {

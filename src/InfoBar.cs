@@ -88,7 +88,7 @@ public class InfoBar : SceneObject {
 
       // Define the icon gazeOn reaction with when invisible.
 
-      var iconGazeOnReaction0 = new Reaction() {
+      var iconGazeOnHiddenReaction = new Reaction() {
         ImpulseType = ImpulseType.GazeOn,
 
         Condition = (ImpulseDetails details) => (visibleState.IsOff() && isPinned && details.Gaze == icon),

@@ -263,7 +263,7 @@ namespace V
 
 
 
-            Reaction inputOn = new Reaction
+            Reaction hideBrowserOnCancel = new Reaction
             {
                 ImpulseType = ImpulseType.Cancel,
                 Condition = delegate (ImpulseDetails details)
@@ -557,7 +557,7 @@ namespace V
                 }
             };
 
-            Reaction ProximityOn = new Reaction
+            Reaction proximityOff = new Reaction
             {
                 ImpulseType = V.WebPane.ProximityOff,
                 Condition = delegate(ImpulseDetails details)

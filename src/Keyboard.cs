@@ -532,7 +532,7 @@ namespace V
             };
 
             /* Enable reactions */
-            Reaction thisOnReaction = new Reaction
+            Reaction webPaneEnabledReaction = new Reaction
             {
                 ImpulseType = ImpulseType.StateChange,
                 Condition = (details) =>
@@ -617,7 +617,7 @@ namespace V
             };
 
             /* MainMenu show/hide */
-            Reaction mainMenuOnReaction = new Reaction
+            Reaction hideMainMenuReaction = new Reaction
             {
                 ImpulseType = MainMenu.HideMainMenu,
                 Condition = (details) => 
@@ -630,7 +630,7 @@ namespace V
                 }
             };
 
-            Reaction mainMenuOffReaction = new Reaction
+            Reaction showMainMenuReaction = new Reaction
             {
                 ImpulseType = MainMenu.ShowMainMenu,
                 Condition = (details) => 
@@ -711,7 +711,7 @@ namespace V
                 }
             };
 
-            Reaction deactiveOnReaction = new Reaction
+            Reaction activeOffFocusReaction = new Reaction
             {
                 ImpulseType = ImpulseType.StateChange,
                 Condition = (details) => 
@@ -725,7 +725,7 @@ namespace V
                 }
             };
 
-            Reaction WTF_is_going_on_reaction = new Reaction
+            Reaction keyboardInputReaction = new Reaction
             {
                 ImpulseType = UserKeyboard.KeyboardInput,
                 Condition = (ImpulseDetails details) =>

@@ -49,25 +49,25 @@ namespace V {
                 {
                   // Maps a UnityEngine type name onto the V namespace, e.g.
                   // "UnityEngine.Transform" becomes "V.Transform".
-                  string vT = ((string)reader.Value).Replace("UnityEngine", "V");
-                  if (vT == "V.Transform")
+                  string typeName = ((string)reader.Value).Replace("UnityEngine", "V");
+                  if (typeName == "V.Transform")
                   {
                     // Applies to the existing transform instead of adding one, since every game
                     // object already has one.
                     ReadTransform(reader, gameObject.transform);
                   }
 
-                  else if(vT == "V.MeshRenderer")
+                  else if(typeName == "V.MeshRenderer")
                   {
                     // Only the component is recreated; material, texture and mesh are fixed
                     // defaults, not values from the file.
-                    MeshRenderer vMesh = gameObject.AddComponent<MeshRenderer>();
+                    MeshRenderer meshRenderer = gameObject.AddComponent<MeshRenderer>();
 
                     // HACK
-                    vMesh.material = new Material(Shader.Find("Default"));
-                    vMesh.material.color = new Color(1, 1, 1, 0.0f);
-                    vMesh.material.mainTexture = Texture2D.textures["whiteSquare"];
-                    vMesh.mesh = Mesh.meshes["quad"];
+                    meshRenderer.material = new Material(Shader.Find("Default"));
+                    meshRenderer.material.color = new Color(1, 1, 1, 0.0f);
+                    meshRenderer.material.mainTexture = Texture2D.textures["whiteSquare"];
+                    meshRenderer.mesh = Mesh.meshes["quad"];
                   }
                 }
                 else

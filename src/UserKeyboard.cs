@@ -10,8 +10,8 @@ namespace V
         private Impulse rightImpulse= new Impulse(ImpulseType.DirectionalRight);
         private Impulse upImpulse = new Impulse(ImpulseType.DirectionalUp);
         private Impulse downImpulse = new Impulse(ImpulseType.DirectionalDown);
-        private Impulse horizontalImuplse = new Impulse(ImpulseType.MoveHorizontal);
-        private Impulse verticalImuplse = new Impulse(ImpulseType.MoveVertical);
+        private Impulse horizontalImpulse = new Impulse(ImpulseType.MoveHorizontal);
+        private Impulse verticalImpulse = new Impulse(ImpulseType.MoveVertical);
         private Impulse enterImpulse = new Impulse(ImpulseType.Enter);
         private Impulse submitImpulse = new Impulse(ImpulseType.Submit);
         private Impulse cancelImpulse = new Impulse(ImpulseType.Cancel);
@@ -50,28 +50,28 @@ namespace V
             // Held arrows also issue continuous move impulses of ±0.5 scaled by deltaTime, next to
             // the one-shot direction impulse on the first frame.
             if (Input.GetKey(KeyCode.LeftArrow))
-                this.horizontalImuplse.Issue(new ImpulseDetails()
+                this.horizontalImpulse.Issue(new ImpulseDetails()
                 {
                     Magnitude = -.5f,
                     DeltaTime = Time.deltaTime,
                 });
 
             if (Input.GetKey(KeyCode.RightArrow))
-                this.horizontalImuplse.Issue(new ImpulseDetails()
+                this.horizontalImpulse.Issue(new ImpulseDetails()
                 {
                     Magnitude = .5f,
                     DeltaTime = Time.deltaTime,
                 });
 
             if (Input.GetKey(KeyCode.UpArrow))
-                this.verticalImuplse.Issue(new ImpulseDetails()
+                this.verticalImpulse.Issue(new ImpulseDetails()
                 {
                     Magnitude = .5f,
                     DeltaTime = Time.deltaTime,
                 });
 
             if (Input.GetKey(KeyCode.DownArrow))
-                this.verticalImuplse.Issue(new ImpulseDetails()
+                this.verticalImpulse.Issue(new ImpulseDetails()
                 {
                     Magnitude = -.5f,
                     DeltaTime = Time.deltaTime,

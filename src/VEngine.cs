@@ -463,10 +463,10 @@ namespace V
                 // This needs a MainMenu in the scene whenever any bookmark was loaded.
                 if (bookmarkList.Count > 0)
                 {
-                    MainMenu me = Object.FindObjectOfType<MainMenu>();
+                    MainMenu mainMenu = Object.FindObjectOfType<MainMenu>();
                     foreach (Bookmark bookmark in bookmarkList)
                     {
-                        me.SetBookmark(bookmark.index, bookmark.url, bookmark.title, bookmark.icon);
+                        mainMenu.SetBookmark(bookmark.index, bookmark.url, bookmark.title, bookmark.icon);
                     }
                 }
 
@@ -1096,14 +1096,14 @@ namespace V
             {
                 try
                 {
-                    string customIdPath = moduleDirectory + @"\..\userInfo";
-                    if (!File.Exists(customIdPath))
+                    string customerIdPath = moduleDirectory + @"\..\userInfo";
+                    if (!File.Exists(customerIdPath))
                     {
                         customerId = "unkown";
                     }
                     else
                     {
-                        customerId = File.ReadAllText(customIdPath);
+                        customerId = File.ReadAllText(customerIdPath);
                     }
                 }
                 catch (Exception e)
@@ -1113,7 +1113,7 @@ namespace V
 
             }
 
-            using (WebClient n = new WebClient())
+            using (WebClient client = new WebClient())
             {
                 try
                 {
@@ -1126,7 +1126,7 @@ namespace V
 
                     // The upload is asynchronous, so the call returns before the request finishes.
                     // The catch only covers errors raised while starting it.
-                    n.UploadValuesAsync(new Uri("https://app.diagnostics.example/rest/diagnostic"), "POST", postData);
+                    client.UploadValuesAsync(new Uri("https://app.diagnostics.example/rest/diagnostic"), "POST", postData);
                 }
                 catch (Exception e)
                 {

@@ -461,7 +461,7 @@ namespace V
             };
 
             // Submit while the pane is fully focused hands control to the page pointer.
-            Reaction hideUnpinnedReaction = new Reaction
+            Reaction submitReaction = new Reaction
             {
                 ImpulseType = ImpulseType.Submit,
                 Condition = (details) => { return focusState.Status == State.StatusType.BEING; },
@@ -773,7 +773,7 @@ namespace V
             // browser receives single characters and the GO and DELETE keys as they are. The ".io"
             // and ".com" keys are expanded into individual characters, and any other
             // multi-character key is dropped.
-            Reaction sendAppToKeyboardReaction = new Reaction
+            Reaction sendKeyToBrowserReaction = new Reaction
             {
                 ImpulseType = InputBar.CharacterInput,
                 Condition = (details) => { return inputBar.GetState(SceneObject.StateType.ACTIVE).IsOff(); },
@@ -1122,8 +1122,8 @@ namespace V
             wedgeObject.transform.localRotation = Quaternion.identity;
             wedgeObject.transform.localPosition = new Vector3(0.0062f, 0.038f, 0.0f);
 
-            GameObject kb = GameObject.Find("WebOutlineDefault");
-            MeshRenderer renderer = kb.GetComponent<MeshRenderer>();
+            GameObject outlineObject = GameObject.Find("WebOutlineDefault");
+            MeshRenderer renderer = outlineObject.GetComponent<MeshRenderer>();
             renderer.mesh = Mesh.meshes["wedge"];
             renderer.material.color = new Color(0f, 0f, 0f, 0.6f);
             

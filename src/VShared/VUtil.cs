@@ -100,11 +100,11 @@ namespace VShared
         /// </summary>
         public static string SizeToString(double size)
         {
-            string amount = "B";
-            if(size > 1024) { amount = "KB"; size /= 1024; }
-            if(size > 1024) { amount = "MB"; size /= 1024; }
-            if(size > 1024) { amount = "GB"; size /= 1024;  }
-            return string.Format("{0:f2}" + amount, size);
+            string unit = "B";
+            if(size > 1024) { unit = "KB"; size /= 1024; }
+            if(size > 1024) { unit = "MB"; size /= 1024; }
+            if(size > 1024) { unit = "GB"; size /= 1024;  }
+            return string.Format("{0:f2}" + unit, size);
         }
 
         /// <summary>
