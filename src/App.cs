@@ -109,7 +109,7 @@ namespace V
       // Fading out plays the fade-in backwards.
       visibleState.Ceasing = new TemporalTransitionReversal
       {
-        Source = (TemporalTransition)visibleState.Becoming
+        Source = visibleState.Becoming
       };
 
       // Focus State
@@ -133,7 +133,7 @@ namespace V
       };
       focusState.Ceasing = new TemporalTransitionReversal
       {
-        Source = (TemporalTransition)focusState.Becoming
+        Source = focusState.Becoming
       };
 
       // Active State
@@ -155,7 +155,7 @@ namespace V
       };
       activeState.Ceasing = new TemporalTransitionReversal
       {
-        Source = (TemporalTransition)activeState.Becoming
+        Source = activeState.Becoming
       };
 
       var showReaction = new Reaction

@@ -165,7 +165,7 @@ namespace V
 
         // A leading zero in the hour is blanked, so 3:07 shows " 3:07". Minutes keep their leading
         // zero.
-        hour1.Icon = (((theHourStr.Substring(0, 1) == "0")) ? "Space" : theHourStr.Substring(0, 1));
+        hour1.Icon = theHourStr.Substring(0, 1) == "0" ? "Space" : theHourStr.Substring(0, 1);
         hour2.Icon = theHourStr.Substring(1, 1);
         minute1.Icon = theMinStr.Substring(0, 1);
         minute2.Icon = theMinStr.Substring(1, 1);

@@ -209,7 +209,7 @@ namespace V
         // For example, 72.4 shows " 72".
         string theReadingStr = string.Format("{0:000}", Math.Min(fpsReading, 999f));
 
-        digit1.Icon = ((theReadingStr.Substring(0, 1) == "0") ? "Space" : theReadingStr.Substring(0, 1));
+        digit1.Icon = theReadingStr.Substring(0, 1) == "0" ? "Space" : theReadingStr.Substring(0, 1);
         digit2.Icon = theReadingStr.Substring(1, 1);
         digit3.Icon = theReadingStr.Substring(2, 1);
 
@@ -266,7 +266,7 @@ namespace V
         accum += values[i];
       }
 
-      return ((float)(accum / values.Length));
+      return (float)(accum / values.Length);
     }
   }
 }

@@ -198,8 +198,7 @@ namespace V
 				buttonsAndApps.Add (app);
 			}
 			// Create an empty GameObject to track the hand transformed to be local to the web pane being pointed at.
-			GameObject g = new GameObject ();
-			TipLocalToWebPane = g.transform;
+			TipLocalToWebPane = new GameObject ().transform;
 			// The tracking object is parented to the first web pane without keeping world
 			// position, so its local coordinates are that pane's coordinates. At least one WebPane
 			// must exist.

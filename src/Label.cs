@@ -72,7 +72,7 @@ namespace V
                 }
             };
             visibleState.Being = new TransitionBoundryPhase { Transition = visibleState.Becoming, Boundry = TransitionBoundryPhase.BoundryType.END };
-            visibleState.Ceasing = new TemporalTransitionReversal { Source = (TemporalTransition)visibleState.Becoming };
+            visibleState.Ceasing = new TemporalTransitionReversal { Source = visibleState.Becoming };
             visibleState.NonBeing = new TransitionBoundryPhase { Transition = visibleState.Becoming, Boundry = TransitionBoundryPhase.BoundryType.START };
 
             Reaction becomeVisibleReaction = new Reaction

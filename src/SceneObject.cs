@@ -268,7 +268,7 @@ public class SceneObject : MonoBehaviour
 				var obj = SceneObject.Get(r.id);
 				if(obj != null)
 				{
-					r.field.SetValue(this, (SceneObject)obj);
+					r.field.SetValue(this, obj);
 				}
 			}
 			else

@@ -228,18 +228,14 @@ namespace V
             // off below to get a direction.
             Vector3 forwardOfPivot = this.pivotTransform.TransformPoint(Vector3.forward);
 
-            float angle = Vector3.Angle(this.icon.transform.position - this.pivotTransform.transform.position, forwardOfPivot - this.pivotTransform.transform.position);
-
-            return angle;
+            return Vector3.Angle(this.icon.transform.position - this.pivotTransform.transform.position, forwardOfPivot - this.pivotTransform.transform.position);
         }
 
         protected float Angle(SceneObject sceneObject)
         {
             Vector3 forwardOfPivot = this.pivotTransform.TransformPoint(Vector3.forward);
 
-            float angle = Vector3.Angle(sceneObject.transform.position - this.pivotTransform.transform.position, forwardOfPivot - this.pivotTransform.transform.position);            
-
-            return angle;
+            return Vector3.Angle(sceneObject.transform.position - this.pivotTransform.transform.position, forwardOfPivot - this.pivotTransform.transform.position);
         }
 
         private WebPane WebPane;

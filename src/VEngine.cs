@@ -320,9 +320,7 @@ namespace V
                     }
                 }
 
-                var setupImpulse = new Impulse(ImpulseType.Initialize);
-
-                setupImpulse.Issue(new ImpulseDetails());
+                new Impulse(ImpulseType.Initialize).Issue(new ImpulseDetails());
 
                 LoadBookmarks();
 

@@ -174,15 +174,12 @@ namespace V
                 Transition = focusState.Becoming
             };
 
-            // The local copy is the object compared against in the conditions below.
-            WebButton thisButton = this;
-
             Reaction showReaction = new Reaction()
             {
                 ImpulseType = ImpulseType.Show,
                 Condition = (details) =>
                 {
-                    return details.Visible == thisButton;
+                    return details.Visible == this;
                 },
                 Action = (impulse, details) =>
                 {
@@ -195,7 +192,7 @@ namespace V
                 ImpulseType = ImpulseType.Hide,
                 Condition = (details) =>
                 {
-                    return details.Visible == thisButton;
+                    return details.Visible == this;
                 },
                 Action = (impulse, details) =>
                 {
@@ -217,7 +214,7 @@ namespace V
                 ImpulseType = ImpulseType.FocusOn,
                 Condition = (details) =>
                 {
-                    return details.Focus == thisButton;
+                    return details.Focus == this;
                 },
                 Action = (impulse, details) =>
                 {
@@ -264,7 +261,7 @@ namespace V
                 {
                     // The IsOn check keeps the -2 from being applied to a button that never got
                     // the +2.
-                    return details.Focus == thisButton && focusState.IsOn();
+                    return details.Focus == this && focusState.IsOn();
                 },
                 Action = (impulse, details) =>
                 {
@@ -321,11 +318,11 @@ namespace V
                     // iconName.
                     if (gameObject.name == "BackButton")
                     {
-                        backImpulse.Issue(default(ImpulseDetails));
+                        backImpulse.Issue(new ImpulseDetails());
                     }
                     if (gameObject.name == "ForwardButton")
                     {
-                        forwardImpulse.Issue(default(ImpulseDetails));
+                        forwardImpulse.Issue(new ImpulseDetails());
                     }
 
                     // Any object whose name ends with "CloseButton" closes the browser. Back and
@@ -334,7 +331,7 @@ namespace V
                     {
                         // The browser hides 0.1 s after the press begins, so the push-in is seen
                         // first.
-                        DelayedImpulse(hideBrowserImpulse, default(ImpulseDetails), 0.1f);
+                        DelayedImpulse(hideBrowserImpulse, new ImpulseDetails(), 0.1f);
                     }
                 }
             };
@@ -366,7 +363,7 @@ namespace V
                 {
                     // Cancel on a focused button hides the browser right away, without the delay
                     // used by the close button.
-                    hideBrowserImpulse.Issue(default(ImpulseDetails));
+                    hideBrowserImpulse.Issue(new ImpulseDetails());
                 }
             };
 
