@@ -135,7 +135,7 @@ namespace V
                 // z is negated here as in RePositionView, so pivot and interface agree on which
                 // way is forward.
                 vecPosition.z *= -1;
-                pivotTransform.position = vecPosition + new Vector3(0, 1f, -10);
+                pivotTransform.position = vecPosition + startingPosition;
 
                 Quaternion rotation = VRender.singleton.headRotation;
                 // Negating z and w together keeps the quaternion at unit length.

@@ -333,7 +333,7 @@ namespace V
                         {
                             try
                             {
-                                injectorBuffer = new CircularBuffer("VInjector-" + Process.GetCurrentProcess().Id);
+                                injectorBuffer = new CircularBuffer(VShared.Constants.INJECTOR_BUFFER_PREFIX + Process.GetCurrentProcess().Id);
                             }
                             catch
                             {
@@ -518,7 +518,7 @@ namespace V
                 {
                     // The image buffer is opened by this fixed name, not per process. Until the
                     // browser process creates it, the method returns without updating.
-                    imageBuffer = new BufferReadWrite("VImage-0");
+                    imageBuffer = new BufferReadWrite(VShared.Constants.IMAGE_BUFFER_PREFIX + "0");
                 }
                 catch
                 {
@@ -727,7 +727,7 @@ namespace V
                                 }
                                 else
                                 {
-                                    messages.Enqueue(new VShared.IPCMessageString("{v-event-paste}"));
+                                    messages.Enqueue(new VShared.IPCMessageString(VShared.Constants.PASTE_EVENT));
                                 }
                             }
                         }
@@ -755,7 +755,7 @@ namespace V
                     {
                         try
                         {
-                            injecteeBuffer = new CircularBuffer("VInjectee-" + Process.GetCurrentProcess().Id);
+                            injecteeBuffer = new CircularBuffer(VShared.Constants.INJECTEE_BUFFER_PREFIX + Process.GetCurrentProcess().Id);
                         }
                         catch { }
                     }

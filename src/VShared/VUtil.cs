@@ -172,7 +172,7 @@ namespace VShared
                 try
                 {
                     var startup = Environment.GetFolderPath(Environment.SpecialFolder.Startup);
-                    var shortcutFile = System.IO.Path.Combine(startup, "V.lnk");
+                    var shortcutFile = System.IO.Path.Combine(startup, Constants.startUpShortcut);
                     isStartup = File.Exists(shortcutFile);
                 }
                 catch (Exception e)
