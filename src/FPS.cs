@@ -215,14 +215,14 @@ namespace V
 
         // The trail is updated once per interval, so six entries cover about three seconds at the
         // default 0.5 s interval.
-        AssesFramerate(Time.time, fpsReading);
+        AssessFramerate(Time.time, fpsReading);
         timeleft = updateInterval;
         accum = 0.0f;
         frames = 0;
       }
     }
 
-    protected void AssesFramerate(float time, float fps)
+    protected void AssessFramerate(float time, float fps)
     {
       // The trail shifts left by one, dropping the oldest reading, and the newest goes in the last
       // slot.

@@ -99,7 +99,7 @@ public class SceneObject : MonoBehaviour
 		{
 			// Properties are initialized before states advance and expressed after, so each frame
 			// sees the new state.
-			stateArray[i].Asses(Time.deltaTime);
+			stateArray[i].Assess(Time.deltaTime);
 		}
 
 		for(int i = 0; i < Properties.Count; i++)

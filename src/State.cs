@@ -73,7 +73,7 @@ namespace V
     /// <summary>
     /// Called once per frame with the elapsed time for that frame.
     /// </summary>
-    public abstract void Asses(float time);
+    public abstract void Assess(float time);
   }
 
   /// <summary>
@@ -96,7 +96,7 @@ namespace V
       Status = StatusType.NONBEING;
     }
 
-    public override void Asses(float time)
+    public override void Assess(float time)
     {
       switch (Status)
       {
@@ -176,7 +176,7 @@ namespace V
       Status = StatusType.NONBEING;
     }
 
-    public override void Asses(float time)
+    public override void Assess(float time)
     {
       switch (Status)
       {

@@ -277,21 +277,21 @@ namespace V.Tests
       state.Cease();
       Assert.Equal(State.StatusType.NONBEING, state.Status);
       state.Become();
-      state.Asses(0.1f);
+      state.Assess(0.1f);
       state.Become();
-      state.Asses(0.05f);
+      state.Assess(0.05f);
       Assert.Equal(State.StatusType.BECOMING, state.Status);
       Assert.Equal(0.75f, value.Value, 4);
-      state.Asses(0.1f);
+      state.Assess(0.1f);
       state.Become();
       Assert.Equal(State.StatusType.BEING, state.Status);
       state.Cease();
-      state.Asses(0.05f);
+      state.Assess(0.05f);
       state.Cease();
-      state.Asses(0.05f);
+      state.Assess(0.05f);
       Assert.Equal(State.StatusType.CEASING, state.Status);
       Assert.Equal(0.5f, value.Value, 4);
-      state.Asses(0.2f);
+      state.Assess(0.2f);
       Assert.Equal(State.StatusType.NONBEING, state.Status);
 
       var instant = new AnimatedState();
@@ -308,13 +308,13 @@ namespace V.Tests
       var state = Fade(value);
 
       state.Become();
-      state.Asses(0.1f);
+      state.Assess(0.1f);
       state.Cease();
-      state.Asses(0.05f);
+      state.Assess(0.05f);
       Assert.Equal(State.StatusType.CEASING, state.Status);
       Assert.Equal(0.25f, value.Value, 4);
       state.Become();
-      state.Asses(0.05f);
+      state.Assess(0.05f);
       Assert.Equal(State.StatusType.BECOMING, state.Status);
       Assert.Equal(0.5f, value.Value, 4);
     }
@@ -341,14 +341,14 @@ namespace V.Tests
       var state = Fade(new FloatProperty(), new WavePhase { Speed = 2, Modifiers = new List<Modifier> { new LinearModifier { Property = wave, finish = 10 } } });
 
       state.Become();
-      state.Asses(0.25f);
+      state.Assess(0.25f);
       Assert.Equal(1, wave.Value, 4);
-      state.Asses(0.1f);
+      state.Assess(0.1f);
       Assert.Equal(3, wave.Value, 4);
       state.Cease();
-      state.Asses(0.2f);
+      state.Assess(0.2f);
       state.Become();
-      state.Asses(0.21f);
+      state.Assess(0.21f);
       Assert.Equal(0.2f, wave.Value, 4);
     }
   }
