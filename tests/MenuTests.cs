@@ -97,7 +97,7 @@ namespace V.Tests
       Engine.RunUntil(() => hidden > 0);
       watching = false;
 
-      // Issue 7.6: the logo settles over the 1.0 s set for the drag state's Ceasing.
+      // The logo settles over the 1.0 s set for the drag state's Ceasing.
       Assert.InRange(settled - settling, 0.9f, 1.3f);
       Assert.InRange(hidden - shown, 3.9f, 4.5f);
       Assert.False(Engine.Visible(Engine.Find<InfoBar>()));
@@ -130,8 +130,8 @@ namespace V.Tests
 
       Engine.Press(KeyCode.RightArrow);
       Assert.Same(apps[1], Menu.CurrentFocus);
-      // Issue 7.8: only the tile that had focus gives back its +2; the others keep their queues.
-      // Issue 19.22: the focused tile's label draws above its face.
+      // Only the tile that had focus gives back its +2; the others keep their queues.
+      // The focused tile's label draws above its face.
       Engine.Run(0.3);
       Assert.Equal(new[] { 4001, 4003, 4001, 5001, 5001, 4004 },
         new[] { Face(apps[0]), Face(apps[1]), Face(apps[2]), Face(top), Face(Engine.Find<WebButton>("BackButton")),
@@ -245,7 +245,7 @@ namespace V.Tests
       Engine.Sent();
       Engine.Press(KeyCode.Escape);
       Assert.Equal(new[] { BrowserEvent.Type.STOP }, events());
-      // Issue 19.12: the stopped address loads again when it is entered again.
+      // The stopped address loads again when it is entered again.
       Home();
       OpenMenu();
       Engine.Press(KeyCode.Return);

@@ -143,7 +143,7 @@ namespace V.Tests
       loaded.SetActive(false);
       loaded.AddComponent<SystemController>().ReadFrom(file);
 
-      // Issue 19.9: a component of a type the engine does not know is skipped; the rest loads.
+      // A component of a type the engine does not know is skipped; the rest loads.
       var copy = SceneObject.FindChild(loaded, "tile");
       Assert.Equal("job23", loaded.name);
       Assert.Equal(new[] { typeof(Transform), typeof(MeshRenderer), typeof(App) }, copy.GetComponents<Component>().Select(c => c.GetType()));
@@ -152,7 +152,7 @@ namespace V.Tests
       Assert.Equal(tile.transform.localScale, copy.transform.localScale);
       Assert.Equal("whiteSquare", copy.GetComponent<MeshRenderer>().material.mainTexture.name);
       Assert.Equal("http://saved.example arrow", copy.GetComponent<App>().url + " " + copy.GetComponent<App>().iconName);
-      // Issue 20.38: an unset string loads back as null, not as the text "null".
+      // An unset string loads back as null, not as the text "null".
       Assert.Null(copy.GetComponent<App>().title);
       Assert.NotNull(SceneObject.FindChild(copy, "leaf"));
     }
@@ -180,7 +180,7 @@ namespace V.Tests
       var loaded = holder.AddComponent<Kinds>();
       loaded.FromJson(reader);
 
-      // Issues 19.18, 19.24, 19.25, 20.27 to 20.29: ints, array values, textures and unset
+      // Ints, array values, textures and unset
       // arrays and textures all make the round trip.
       Assert.Equal(3, loaded.count);
       Assert.Equal(new[] { 1.5f, 2f }, loaded.values);
